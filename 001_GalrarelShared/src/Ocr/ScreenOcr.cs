@@ -1,0 +1,34 @@
+using SkiaSharp;
+
+namespace Galrarel.Shared.Ocr;
+
+public enum OcrEngineChoice
+{
+    Windows,
+    PpOcrV6,
+}
+
+public readonly record struct OcrRecognition(OcrPage Page, OcrEngineChoice Engine);
+
+public static class ScreenOcr
+{
+    public static async Task<OcrRecognition> RecognizeAsync(SKBitmap bmp)
+    {
+        // The local engine is tried only when its files exist and the display language is
+        // supported.
+        if (PpOcrV6Service.IsReady && PpOcrV6Languages.SupportsDisplay())
+        {
+            try
+            {
+                var recognized = await PpOcrV6Service.RecognizeAsync(bmp);
+                // Exceptions and a null page both fall through to Windows OCR, so a result is
+                // always returned from one of the two engines.
+                if (recognized is not null)
+                    return new OcrRecognition(recognized, OcrEngineChoice.PpOcrV6);
+            }
+            catch { /* Model veya çalışma zamanı hatasında Windows OCR'a geri dönülür. */ }
+        }
+        var win = await WindowsOcrService.RecognizeAsync(bmp);
+        return new OcrRecognition(win, OcrEngineChoice.Windows);
+    }
+}

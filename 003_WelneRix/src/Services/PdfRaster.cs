@@ -1,0 +1,73 @@
+using SkiaSharp;
+using Galrarel.Shared.Services;
+using Windows.Data.Pdf;
+using Windows.Storage;
+
+namespace WelneRix.Services;
+
+/// <summary>WinRT PDF での実ラスタ（編集=rasterize 経路）。</summary>
+public static class PdfRaster
+{
+    public const int MaxEdge = 4096;
+
+    /// <summary>rasterize 用ドキュメントを開く。成否を PdfOpenResult で返す。</summary>
+    public static PdfOpenResult TryOpen(string path, string password)
+    {
+        try
+        {
+            // MTA 上の WinRT 呼び出しを専用スレッドへ隔離する。
+            var doc = Task.Run(() => OpenAsync(path, password)).GetAwaiter().GetResult();
+            return new PdfOpenResult { Source = PdfSource.FromDocument(doc) };
+        }
+        catch (Exception ex) when (IsPassword(ex))
+        {
+            return new PdfOpenResult { NeedsPassword = true };
+        }
+        catch (Exception)
+        {
+            return default;
+        }
+    }
+
+    private static async Task<PdfDocument> OpenAsync(string path, string? password)
+    {
+        var file = await StorageFile.GetFileFromPathAsync(path).AsTask().ConfigureAwait(false);
+        return string.IsNullOrEmpty(password)
+            ? await PdfDocument.LoadFromFileAsync(file).AsTask().ConfigureAwait(false)
+            : await PdfDocument.LoadFromFileAsync(file, password).AsTask().ConfigureAwait(false);
+    }
+
+    private static bool IsPassword(Exception ex)
+    {
+        // HRESULT は英語メッセージでも検知（HRESULT のみの例外でも拾う）。
+        for (Exception? e = ex; e != null; e = e.InnerException)
+        {
+            if (e.HResult is unchecked((int)0x80070005) or unchecked((int)0x8007052B)
+                or unchecked((int)0x8007052E))
+                return true;
+            var m = e.Message;
+            if (m.Contains("password", StringComparison.OrdinalIgnoreCase) ||
+                m.Contains("パスワード", StringComparison.Ordinal))
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>BGRA 行（stride = w*4）→ Bitmap 複製。行詰め前提。</summary>
+    internal static void CopyBgra(byte[] pixels, int w, int h, SKBitmap bmp)
+    {
+        int dstStride = w * 4;
+        if (pixels.Length < h * dstStride)
+            throw new InvalidOperationException(Loc.T("msg.openFail"));
+
+        nint dst = bmp.GetPixels();
+        int dstRow = bmp.RowBytes;
+        if (dstRow == dstStride)
+        {
+            System.Runtime.InteropServices.Marshal.Copy(pixels, 0, dst, h * dstStride);
+            return;
+        }
+        for (int y = 0; y < h; y++)
+            System.Runtime.InteropServices.Marshal.Copy(pixels, y * dstStride, dst + y * dstRow, dstStride);
+    }
+}
