@@ -2,13 +2,7 @@ using SkiaSharp;
 
 namespace Galrarel.Shared.Ocr;
 
-public enum OcrEngineChoice
-{
-    Windows,
-    PpOcrV6,
-}
-
-public readonly record struct OcrRecognition(OcrPage Page, OcrEngineChoice Engine);
+public readonly record struct OcrRecognition(OcrPage? Page, OcrEngineChoice Engine);
 
 public static class ScreenOcr
 {

@@ -92,7 +92,7 @@ public static class StoreLicense
             }
 
             var context = StoreContext.GetDefault();
-            ((IInitializeWithWindow)(object)context).Initialize(handle);
+            WinRT.Interop.InitializeWithWindow.Initialize(context, handle);
             var result = await context.RequestPurchaseAsync("STORE_ADDON_ID");
             switch (result.Status)
             {
