@@ -164,7 +164,7 @@ public partial class SettingsWindow : Window
         OcrEngineNote.Text = Loc.T("settings.ocr.tesseract.note");
         OcrAutoCopyCheck.Content = Loc.T("ocr.autoCopy");
         OcrStripBreaksCheck.Content = Loc.T("ocr.stripBreaks");
-        FullscreenTargetLabel.Text = Loc.T("");
+        FullscreenTargetLabel.Text = Loc.T("settings.fullscreen");
         FolderLabel.Text = Loc.T("settings.folder");
         FormatLabel.Text = Loc.T("settings.format");
         JpegLabelTitle.Text = Loc.T("settings.jpeg");

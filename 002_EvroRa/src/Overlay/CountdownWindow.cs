@@ -89,7 +89,7 @@ public sealed class CountdownWindow : Window
         base.OnContentRendered(e);
         // Keys and timer start only once content is rendered, so the first second is not spent
         // before the circle is visible.
-        _keys = new OverlayKeys(onCancel: Close);
+        _keys = new OverlayKeys(onEscape: Close);
         _timer.Start();
     }
 

@@ -85,7 +85,7 @@ public static class FreeformSelectWindow
             // always gets activation and keyboard focus.
             var first = _panes.FirstOrDefault(p => p.ShowHint) ?? _panes[0];
             first.Activate();
-            _keys = new OverlayKeys(onCancel: () => Finish(null));
+            _keys = new OverlayKeys(onEscape: () => Finish(null));
             return _done.Task;
         }
 

@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using SkiaSharp;
+using Galrarel.Shared.Ocr;
 using Galrarel.Shared.Services;
 using EvroRa.Services;
 using Application = System.Windows.Application;

@@ -11,7 +11,7 @@ public static class CaptureLoc
     public static readonly Dictionary<string, string[]> Catalog = new()
     {
         ["app.name"] = new[] { "EvroRa", "EvroRa", "EvroRa", "EvroRa", "EvroRa", "EvroRa", "EvroRa", "EvroRa", "EvroRa" },
-        ["app.alreadyRunning"] = new[] { "EvroRa is already running.", "EvroRa はすでに起動しています。", "Galrarel Capture가 이미 실행 중입니다.", "EvroRa 已在运行。", "EvroRa 已在執行。", "EvroRa est déjà en cours d’exécution.", "EvroRa wird bereits ausgeführt.", "EvroRa è già in esecuzione.", "EvroRa ya se está ejecutando." },
+        ["app.alreadyRunning"] = new[] { "EvroRa is already running.", "EvroRa はすでに起動しています。", "EvroRa가 이미 실행 중입니다.", "EvroRa 已在运行。", "EvroRa 已在執行。", "EvroRa est déjà en cours d’exécution.", "EvroRa wird bereits ausgeführt.", "EvroRa è già in esecuzione.", "EvroRa ya se está ejecutando." },
         ["app.captureFailed"] = new[] { "Capture failed.\n{0}", "キャプチャに失敗しました。\n{0}", "캡처에 실패했습니다.\n{0}", "截图失败。\n{0}", "擷取失敗。\n{0}", "Échec de la capture.\n{0}", "Aufnahme fehlgeschlagen.\n{0}", "Acquisizione non riuscita.\n{0}", "Error al capturar.\n{0}" },
         ["app.editorMissing"] = new[] {
             "Galrarel Editor was not found.\nPlace WelneRix.exe next to Capture, or open the image manually.",

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using SkiaSharp;
 using EvroRa.Overlay;
+using Galrarel.Shared.Ocr;
 using Galrarel.Shared.Services;
 
 namespace EvroRa.Services;
@@ -358,10 +359,12 @@ public sealed class CaptureSession
         var bmp = g.Bitmap;
         try
         {
-            OcrPage page;
+            OcrPage? page;
             try
             {
-                page = await ScreenOcr.RecognizeAsync(bmp, _settings.OcrEngine);
+                page = useTesseract
+                    ? await TesseractInstall.RecognizeAsync(bmp)
+                    : (await ScreenOcr.RecognizeAsync(bmp)).Page;
             }
             catch (Exception ex)
             {

@@ -35,7 +35,7 @@ internal static class DesktopIconVisibility
     private static int _pendingId;
 
     [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern nint FindWindowW(string lpClassName, string lpWindowName);
+    private static extern nint FindWindowW(string lpClassName, string? lpWindowName);
 
     [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     private static extern nint FindWindowExW(nint hWndParent, nint hWndChildAfter, string lpszClass, string? lpszWindow);
@@ -65,7 +65,7 @@ internal static class DesktopIconVisibility
 
     /// <summary>Only where the frame can actually contain a desktop-level window.</summary>
     public static bool AppliesTo(CaptureKind mode) =>
-        mode is CaptureKind.Window or CaptureKind.Desktop or CaptureKind.Fullscreen;
+        mode is CaptureKind.Window or CaptureKind.Fullscreen;
 
     /// <summary>
     /// True only when readable and set. An unreadable value is unknown, and
