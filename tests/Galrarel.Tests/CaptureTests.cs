@@ -239,12 +239,12 @@ public class CaptureEnvironmentTests
     }
 
     [Fact]
-    public void OpenHandsTheCaptureLineToTheWaitingEditor()
+    public async Task OpenHandsTheCaptureLineToTheWaitingEditor()
     {
         using var server = new NamedPipeServerStream(EditorWarm.PipeName, PipeDirection.In, 1);
         var path = Path.Combine(Path.GetTempPath(), "Galrarel", "capture_1.png");
         EditorLauncher.Open(path, tempSource: true);
-        Assert.True(server.WaitForConnectionAsync().Wait(TimeSpan.FromSeconds(10)));
+        await server.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(10));
         var line = new StreamReader(server, Encoding.UTF8).ReadLine()!;
         Assert.True(EditorWarm.TryParse(line, out var got, out var asCapture));
         Assert.Equal((path, true), (got, asCapture));

@@ -14,6 +14,12 @@ public static class EditorLauncher
     private const int WaitingConnectMs = 500;
     private const int StartingConnectMs = 15000;
 
+    private const int AsfwAny = -1;
+
+    // This process has just had the user's input, so it may let the editor come to the front.
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool AllowSetForegroundWindow(int processId);
+
     private static string EditorPath => Path.Combine(AppContext.BaseDirectory, "WelneRix.exe");
 
     /// <summary>Starts a warm editor unless one already waits.</summary>
@@ -27,7 +33,14 @@ public static class EditorLauncher
     /// Opens the file in the editor: as an unsaved capture when <paramref name="tempSource"/>,
     /// else as the file itself. The pipe is written off the UI thread.
     /// </summary>
-    public static void Open(string path, bool tempSource) => Task.Run(() =>
+    public static void Open(string path, bool tempSource)
+    {
+        if (OperatingSystem.IsWindows())
+            AllowSetForegroundWindow(AsfwAny);
+        Task.Run(() => Send(path, tempSource));
+    }
+
+    private static void Send(string path, bool tempSource)
     {
         if (EditorWarm.TrySend(path, tempSource, WaitingConnectMs))
             return;
@@ -39,7 +52,7 @@ public static class EditorLauncher
             return;
         }
         EditorWarm.TrySend(path, tempSource, StartingConnectMs);
-    });
+    }
 
     private static bool StartWarm()
     {
