@@ -144,7 +144,7 @@ public class CaptureTests
     {
         using var bmp = new SKBitmap(new SKImageInfo(520, 130, SKColorType.Bgra8888, SKAlphaType.Premul));
         using (var canvas = new SKCanvas(bmp))
-        using (var paint = new SKPaint { Color = SKColors.Black, TextSize = 30, IsAntialias = true, Typeface = SKTypeface.FromFamilyName("DejaVu Sans") })
+        using (var paint = new SKPaint { Color = SKColors.Black, TextSize = 30, IsAntialias = true, Typeface = SKTypeface.FromFile("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf") })
         {
             canvas.Clear(SKColors.White);
             canvas.DrawText("Quick brown foxes", 20, 50, paint);
