@@ -16,7 +16,7 @@ namespace WelneRix.Dialogs;
 public partial class ImageInfoDialog : Window
 {
     // Full path of the (possibly untitled) document, kept for the folder/clipboard actions.
-    private readonly string _path;
+    private readonly string? _path;
 
     public ImageInfoDialog(EditorDocument doc)
     {

@@ -118,7 +118,7 @@ public partial class OcrTextWindow : Window
         }
     }
 
-    private static string EngineCaption(OcrEngineChoice engine) => engine == OcrEngineChoice.PaddleOcr
+    private static string EngineCaption(OcrEngineChoice engine) => engine == OcrEngineChoice.PpOcrV6
         ? Loc.T("ocr.engine.ppocr")
         : Loc.T("ocr.engine.windows");
 

@@ -30,7 +30,7 @@ public partial class PdfPagesDialog : Window
     /// null result leaves the card blank, and each returned bitmap is disposed once it is
     /// converted.
     /// </summary>
-    private readonly Func<int, SKBitmap> _renderThumb;
+    private readonly Func<int, SKBitmap?> _renderThumb;
     private readonly PageCell[] _cells;
     /// <summary>
     /// Each index is queued at most once for the dialog's lifetime, so repeated scroll events never
@@ -50,7 +50,7 @@ public partial class PdfPagesDialog : Window
     /// </summary>
     private bool _closed;
 
-    private PdfPagesDialog(int pageCount, Func<int, SKBitmap> renderThumb)
+    private PdfPagesDialog(int pageCount, Func<int, SKBitmap?> renderThumb)
     {
         _renderThumb = renderThumb;
         InitializeComponent();
@@ -79,7 +79,7 @@ public partial class PdfPagesDialog : Window
     /// <summary>The selected page index, or -1 when none is selected.</summary>
     public int SelectedIndex => Pages.SelectedIndex;
 
-    public static int? Show(Window owner, int pageCount, Func<int, SKBitmap> renderThumb)
+    public static int? Show(Window owner, int pageCount, Func<int, SKBitmap?> renderThumb)
     {
         var dialog = new PdfPagesDialog(pageCount, renderThumb) { Owner = owner };
         // A dialog that is accepted with nothing selected still counts as a cancel.

@@ -29,7 +29,7 @@ public sealed class Annotation
     public float FontSize { get; set; } = 28f;
     public bool Bold { get; set; } = true;
 
-    /// <summary>Shape behind the caption. <see cref="TextShape.None"/> = classic text.</summary>
+    /// <summary>Shape behind the caption. <see cref="TextShape.Plain"/> = classic text.</summary>
     public TextShape TextShape { get; set; }
 
     /// <summary>Arrow head style for <see cref="AnnoKind.Arrow"/>.</summary>
@@ -111,8 +111,8 @@ public sealed class Annotation
     }
 
     /// <summary>
-    /// Lines and arrows use the box spanned by A and B. Braces also include CalloutTip. Pen uses
-    /// its points. Everything else, including Pen with no points, uses Bounds.
+    /// Lines and arrows use the box spanned by A and B. Braces also include CalloutTip. Freehand uses
+    /// its points. Everything else, including Freehand with no points, uses Bounds.
     /// </summary>
     public SKRect HitBounds()
     {
@@ -133,7 +133,7 @@ public sealed class Annotation
                 float maxY = MathF.Max(A.Y, MathF.Max(B.Y, CalloutTip.Y));
                 return new SKRect(minX, minY, maxX, maxY);
             }
-            case AnnoKind.Pen when Points.Count > 0:
+            case AnnoKind.Freehand when Points.Count > 0:
             {
                 float minX = Points[0].X, minY = Points[0].Y, maxX = minX, maxY = minY;
                 foreach (var p in Points)

@@ -1002,7 +1002,7 @@ public static class AnnotationRenderer
             ? Math.Clamp(font * 0.16 * Math.Max(0.55, (double)o.OutlineScale), Math.Min(3.0, maxOutline), maxOutline)
             : 0.0;
         // framed text (box/callout) uses a smaller horizontal text pad than plain text.
-        float textPad = o.TextShape == TextShape.None ? inset
+        float textPad = o.TextShape == TextShape.Plain ? inset
                       : Math.Max(2f, inset * 0.4f);
         float innerW = Math.Max(8f, o.Bounds.Width - textPad * 2f);
 
@@ -1035,7 +1035,7 @@ public static class AnnotationRenderer
         double inkH = inkBounds.IsEmpty ? 0 : inkBounds.Height;
         double layoutW = Math.Max(inkW, Math.Max(formatted.WidthIncludingTrailingWhitespace, font * 0.5));
         double layoutH = Math.Max(Math.Max(inkH, formatted.Height), font);
-        if (o.TextShape != TextShape.None)
+        if (o.TextShape != TextShape.Plain)
             layoutH = Math.Max(layoutH, font * 0.75);
         int bitmapW = Math.Max(1, (int)Math.Ceiling(layoutW + margin * 2));
         int bitmapH = Math.Max(1, (int)Math.Ceiling(layoutH + margin * 2));
@@ -1106,12 +1106,12 @@ public static class AnnotationRenderer
 
         using var layer = new SKBitmap(new SKImageInfo(bitmapW, bitmapH, SKColorType.Bgra8888, SKAlphaType.Premul));
         System.Runtime.InteropServices.Marshal.Copy(pixels, 0, layer.GetPixels(), pixels.Length);
-        float shiftX = o.TextShape == TextShape.None ? 0f : (float)(outline * 0.35);
+        float shiftX = o.TextShape == TextShape.Plain ? 0f : (float)(outline * 0.35);
         // The layer's margin is subtracted so the ink lands at bounds + inset, not at bounds +
         // inset + margin.
         float px0 = o.Bounds.Left + inset - (float)margin + shiftX;
         float py0 = o.Bounds.Top + inset - (float)margin;
-        if (o.TextShape != TextShape.None)
+        if (o.TextShape != TextShape.Plain)
         {
             // framed text is centred vertically inside the padded bounds.
             float avail = Math.Max(0f, o.Bounds.Height - inset * 2f);
@@ -1148,7 +1148,7 @@ public static class AnnotationRenderer
     {
         // A mostly opaque box fill (alpha 180 or more) decides the backdrop by itself. Otherwise
         // the image under the bounds is sampled.
-        if (o.TextShape != TextShape.None && o.BoxFill.Alpha >= 180)
+        if (o.TextShape != TextShape.Plain && o.BoxFill.Alpha >= 180)
             return Luma(o.BoxFill) < 0.45;
 
         if (image is null || image.Width < 1 || image.Height < 1) return false;

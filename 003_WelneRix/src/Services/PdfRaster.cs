@@ -11,7 +11,7 @@ public static class PdfRaster
     public const int MaxEdge = 4096;
 
     /// <summary>rasterize 用ドキュメントを開く。成否を PdfOpenResult で返す。</summary>
-    public static PdfOpenResult TryOpen(string path, string password)
+    public static PdfOpenResult TryOpen(string path, string? password)
     {
         try
         {

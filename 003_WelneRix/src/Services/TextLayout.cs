@@ -149,7 +149,7 @@ public static class TextLayout
         if (widthCap is { } cap)
             contentWidth = Math.Min(contentWidth, Math.Max(minW, cap));
         // Shapes need at least 72 of width to draw the shape around the text.
-        if (o.TextShape != TextShape.None)
+        if (o.TextShape != TextShape.Plain)
             contentWidth = Math.Max(contentWidth, 72f);
 
         float frameH = ContentHeight(o, glyphH, fs, pad, outline, shadow) + 2f;
@@ -197,7 +197,7 @@ public static class TextLayout
     private static float LayoutPad(Annotation o, float pad)
     {
         // Inside a shape the inset is 40% of pad, but never below 2.
-        if (o.TextShape != TextShape.None)
+        if (o.TextShape != TextShape.Plain)
             return Math.Max(2f, pad * 0.4f);
         return pad;
     }
