@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Windows;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using WelneRix.Services;
@@ -47,6 +48,9 @@ public partial class App : System.Windows.Application
             Shutdown();
             return;
         }
+        // The trial stamp and the Store add-on query, behind the expiry check.
+        FeatureTrial.Prepare(e.Args);
+        StoreLicense.BeginQuery();
 
         base.OnStartup(e);
 
@@ -64,7 +68,12 @@ public partial class App : System.Windows.Application
                     // current accent.
                     if (args.Source is Window w) TitleBarAccent.Apply(w, Settings.IsDark());
                 }));
-            new MainWindow().Show();
+            var main = new MainWindow();
+            main.Show();
+            // A file on the command line opens in the first tab; --switches (e.g. --msstore-*) are
+            // skipped. Opened after Show, so its messages have an owner.
+            if (e.Args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) is string file)
+                main.OpenPath(file);
             return;
         }
 
