@@ -196,11 +196,8 @@ public class CaptureTests
     }
 }
 
-[CollectionDefinition("Capture environment", DisableParallelization = true)]
-public class CaptureEnvironmentCollection { }
-
 /// <summary>Tests that change the process environment or hold the editor's pipe name; they run alone.</summary>
-[Collection("Capture environment")]
+[Collection("Process state")]
 public class CaptureEnvironmentTests
 {
     [Fact]

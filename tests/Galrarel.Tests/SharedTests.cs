@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.IO;
-using System.IO.Pipes;
-using System.Text;
 using Galrarel.Shared.Ocr;
 using Galrarel.Shared.Services;
 using SkiaSharp;
@@ -9,11 +7,14 @@ using Xunit;
 
 namespace Galrarel.Tests;
 
-/// <summary>Loc keeps one global state; every test that switches it runs in this collection.</summary>
-[CollectionDefinition("Loc", DisableParallelization = true)]
-public class LocCollection { }
+/// <summary>
+/// Tests that change process-wide state (the UI language, environment variables, the editor's pipe
+/// name) run in this collection, one at a time and apart from all others.
+/// </summary>
+[CollectionDefinition("Process state", DisableParallelization = true)]
+public class ProcessStateCollection { }
 
-[Collection("Loc")]
+[Collection("Process state")]
 public class LocTests
 {
     [Fact]
@@ -143,19 +144,13 @@ public class SharedTests
     }
 
     [Fact]
-    public void HandOffLineRoundTripsOverThePipe()
+    public void HandOffLineKeepsOnePathAndRefusesOtherShapes()
     {
-        using var server = new NamedPipeServerStream(EditorWarm.PipeName, PipeDirection.In, 1);
-        var wait = server.WaitForConnectionAsync();
-        Assert.True(EditorWarm.TrySend("/tmp/Galrarel/cap\r\n.png", true, 2000));
-        wait.Wait(2000);
-        var bytes = new List<byte>();
-        int b;
-        while ((b = server.ReadByte()) >= 0 && b != '\n') bytes.Add((byte)b);
-        Assert.True(EditorWarm.TryParse(Encoding.UTF8.GetString(bytes.ToArray()), out var path, out var asCapture));
-        Assert.Equal("/tmp/Galrarel/cap.png", path);
-        Assert.True(asCapture);
-
+        // The pipe itself is exercised by the capture side's EditorLauncher test.
+        var line = EditorWarm.FormatLine("/tmp/Galrarel/cap\r\n.png", true);
+        Assert.EndsWith("\n", line);
+        Assert.True(EditorWarm.TryParse(line.TrimEnd('\n'), out var path, out var asCapture));
+        Assert.Equal(("/tmp/Galrarel/cap.png", true), (path, asCapture));
         Assert.True(EditorWarm.TryParse(EditorWarm.FormatLine("C:\\a b.png", false).TrimEnd('\n'), out path, out asCapture));
         Assert.Equal(("C:\\a b.png", false), (path, asCapture));
         foreach (var bad in new[] { "", "X\tC:\\a.png", "C\t", "C\t  ", "Cx:\\a.png", "O C:\\a.png" })
