@@ -12,7 +12,7 @@ namespace WelneRix;
 public partial class MainWindow
 {
     /// <summary>One tab: its document and its own view of it.</summary>
-    private sealed class DocTab : IDisposable
+    private sealed partial class DocTab : IDisposable
     {
         public DocTab(EditorDocument doc) => Doc = doc;
 
@@ -43,6 +43,7 @@ public partial class MainWindow
         /// <summary>Shows another document in this tab; the old one is released.</summary>
         public void Replace(EditorDocument doc)
         {
+            ForgetSteps();
             Doc.Clear();
             Doc = doc;
             Selected = -1;
@@ -56,6 +57,7 @@ public partial class MainWindow
             Composed?.Dispose();
             Mips = null;
             Composed = null;
+            ForgetSteps();
             Doc.Clear();
         }
     }

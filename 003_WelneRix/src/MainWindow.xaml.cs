@@ -61,6 +61,8 @@ public partial class MainWindow : Window
         MenuDiscardAll.Header = Loc.T("menu.discardAll");
         MenuExit.Header = Loc.T("menu.exit");
         MenuEdit.Header = Loc.T("menu.edit");
+        MenuUndo.Header = Loc.T("menu.undo");
+        MenuRedo.Header = Loc.T("menu.redo");
         MenuView.Header = Loc.T("menu.view");
         MenuFit.Header = Loc.T("menu.fit");
         MenuZoom100.Header = Loc.T("menu.zoom100");
@@ -72,6 +74,8 @@ public partial class MainWindow : Window
         BtnOpenRecent.ToolTip = Loc.T("tt.openRecent");
         BtnSave.ToolTip = Loc.T("tt.save");
         BtnSaveAs.ToolTip = Loc.T("tt.saveAs");
+        BtnUndo.ToolTip = Loc.T("tt.undo");
+        BtnRedo.ToolTip = Loc.T("tt.redo");
         BtnFit.ToolTip = Loc.T("tt.fit");
         BtnZoomOut.ToolTip = Loc.T("tt.zoomOut");
         BtnZoomIn.ToolTip = Loc.T("tt.zoomIn");
@@ -99,6 +103,8 @@ public partial class MainWindow : Window
             case Key.O when mods == ModifierKeys.Control: OpenWithDialog(); break;
             case Key.S when mods == ModifierKeys.Control: Save(tab); break;
             case Key.S when mods == (ModifierKeys.Control | ModifierKeys.Shift): SaveAs(tab); break;
+            case Key.Z when mods == ModifierKeys.Control: Undo(); break;
+            case Key.Y when mods == ModifierKeys.Control: Redo(); break;
             default: return;
         }
         e.Handled = true;
