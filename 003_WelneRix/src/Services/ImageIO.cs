@@ -164,8 +164,11 @@ public static class ImageIO
         if (src.ColorType == target.ColorType && src.AlphaType == target.AlphaType)
             return src.Copy();
 
+        // SKBitmap.CopyTo would keep the source's alpha type (a decoded PNG is premultiplied);
+        // reading the pixels into the target's info converts them to straight alpha.
         var dst = new SKBitmap(target);
-        if (!src.CopyTo(dst))
+        using var pixels = src.PeekPixels();
+        if (pixels == null || !pixels.ReadPixels(target, dst.GetPixels(), dst.RowBytes))
         {
             dst.Dispose();
             return src.Copy();

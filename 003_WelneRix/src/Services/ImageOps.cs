@@ -278,10 +278,12 @@ public static class ImageOps
         // A rectangle partly outside the bitmap is cut to its bounds. One that starts past the
         // right edge still clears a column; for example, x=500 on a 400-wide image becomes x=399,
         // w=1.
+        // A start left of or above the image shortens the rectangle by as much.
+        int right = x + w, bottom = y + h;
         x = Math.Clamp(x, 0, bmp.Width - 1);
         y = Math.Clamp(y, 0, bmp.Height - 1);
-        w = Math.Clamp(w, 1, bmp.Width - x);
-        h = Math.Clamp(h, 1, bmp.Height - y);
+        w = Math.Clamp(right - x, 1, bmp.Width - x);
+        h = Math.Clamp(bottom - y, 1, bmp.Height - y);
 
         IntPtr ptr = bmp.GetPixels();
         if (ptr == IntPtr.Zero) return;
