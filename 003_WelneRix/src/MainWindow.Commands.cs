@@ -1,14 +1,136 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
 using Galrarel.Shared.Services;
+using SkiaSharp;
 using WelneRix.Dialogs;
+using WelneRix.Models;
+using WelneRix.Services;
 
 namespace WelneRix;
 
-// Commands: the status bar's copy path / copy name and image properties.
+// Commands: copy, copy and close, paste, share and drag out; the status bar's copy path / copy
+// name and image properties.
 public partial class MainWindow
 {
+    /// <summary>The texts of the Edit commands, their toolbar buttons and Share.</summary>
+    private void ApplyCommandText()
+    {
+        MenuShare.Header = Loc.T("menu.share");
+        MenuCopy.Header = Loc.T("menu.copy");
+        MenuCopyClose.Header = Loc.T("menu.copyClose");
+        MenuPaste.Header = Loc.T("menu.paste");
+
+        BtnCopy.ToolTip = Loc.T("tt.copy");
+        BtnCopyClose.ToolTip = Loc.T("tt.copyClose");
+        BtnPaste.ToolTip = Loc.T("tt.paste");
+        BtnShare.ToolTip = Loc.T("tt.share");
+        BtnDragOut.ToolTip = Loc.T("tt.dragOut");
+    }
+
+    /// <summary>Copy: the image with its objects drawn in goes to the clipboard. False when there
+    /// is no image or the clipboard refused it.</summary>
+    private bool CopyImage()
+    {
+        if (_current is not { Doc.Image: not null } tab) return false;
+        try
+        {
+            using var flat = ImageIO.Flatten(tab.Doc);
+            ImageIO.CopyToClipboard(flat);
+            return true;
+        }
+        // Another program may hold the clipboard open.
+        catch { return false; }
+    }
+
+    /// <summary>Copy and close: copies, then closes the tab (asking first when it has changes).</summary>
+    private void CopyAndClose()
+    {
+        if (_current is { } tab && CopyImage()) CloseTab(tab);
+    }
+
+    /// <summary>
+    /// Paste: a PDF file on the clipboard goes through Open (the trial gate, then the import). A
+    /// picture becomes the image of an empty tab, or else a picture object in the middle of the
+    /// current image, selected, as one undo step.
+    /// </summary>
+    private void Paste()
+    {
+        if (_current is not { } tab) return;
+        if (ImageIO.ClipboardPdfPath() is { } pdf)
+        {
+            OpenPath(pdf);
+            return;
+        }
+        SKBitmap? bmp;
+        // Another program may hold the clipboard open.
+        try { bmp = ImageIO.FromClipboard(); }
+        catch { return; }
+        if (bmp == null) return;
+        if (tab.Doc.IsEmpty)
+        {
+            ShowInTab(new EditorDocument { Image = bmp, KeepObjects = DefaultKeepObjects });
+            return;
+        }
+        var img = tab.Doc.Image!;
+        BeginEdit();
+        tab.Doc.Objects.Add(new Annotation
+        {
+            Kind = AnnoKind.Image,
+            EmbeddedBitmap = bmp,
+            Bounds = SKRect.Create((img.Width - bmp.Width) / 2f, (img.Height - bmp.Height) / 2f, bmp.Width, bmp.Height),
+        });
+        tab.Selected = tab.Doc.Objects.Count - 1;
+        EndEdit();
+    }
+
+    /// <summary>Share: a saved file without changes is shared as it is, anything else as a
+    /// flattened PNG.</summary>
+    private void Share()
+    {
+        if (_current is not { Doc.Image: not null } tab)
+        {
+            AppMessage.Info(this, Loc.T("msg.shareEmpty"), "Galrarel");
+            return;
+        }
+        var doc = tab.Doc;
+        bool shown = doc.Path != null && !doc.Dirty
+            ? ShareUI.ShareFile(this, doc.Path)
+            : ShareUI.ShareDocument(this, doc, TabName(tab));
+        if (!shown) AppMessage.Warning(this, Loc.T("msg.shareFail"), "Galrarel");
+    }
+
+    private void Copy_Click(object sender, RoutedEventArgs e) => CopyImage();
+
+    private void CopyClose_Click(object sender, RoutedEventArgs e) => CopyAndClose();
+
+    private void Paste_Click(object sender, RoutedEventArgs e) => Paste();
+
+    private void Share_Click(object sender, RoutedEventArgs e) => Share();
+
+    private Point _dragOutStart;
+
+    private void DragOut_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        => _dragOutStart = e.GetPosition(this);
+
+    /// <summary>Drag out: once the pointer has moved a drag's distance with the button down, the
+    /// flattened image is written as a temporary PNG and dragged as a file.</summary>
+    private void DragOut_PreviewMouseMove(object sender, MouseEventArgs e)
+    {
+        // The button holds the mouse from a press on it until the release.
+        if (!BtnDragOut.IsMouseCaptured || _current is not { Doc.Image: not null } tab) return;
+        var moved = e.GetPosition(this) - _dragOutStart;
+        if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance
+            && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+        string path;
+        try { path = ShareUI.WriteTempPng(tab.Doc, TabName(tab)); }
+        catch { return; }
+        // The button gives up the mouse, so it does not stay pressed after the drop.
+        BtnDragOut.ReleaseMouseCapture();
+        DragDrop.DoDragDrop(BtnDragOut, new DataObject(DataFormats.FileDrop, new[] { path }), DragDropEffects.Copy);
+    }
+
     private DispatcherTimer? _statusFlash;
 
     private void StatusBar_ContextMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e)

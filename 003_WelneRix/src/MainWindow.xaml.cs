@@ -86,6 +86,7 @@ public partial class MainWindow : Window
         CtxCopyPath.Header = Loc.T("status.copyPath");
         CtxCopyName.Header = Loc.T("status.copyName");
         CtxImageInfo.Header = Loc.T("status.imageInfo");
+        ApplyCommandText();
         Rail.ToolRailScroll.ApplyLocalText();
 
         // Tab names and the status bar carry status.untitled and status.info.
@@ -105,6 +106,9 @@ public partial class MainWindow : Window
             case Key.S when mods == (ModifierKeys.Control | ModifierKeys.Shift): SaveAs(tab); break;
             case Key.Z when mods == ModifierKeys.Control: Undo(); break;
             case Key.Y when mods == ModifierKeys.Control: Redo(); break;
+            case Key.C when mods == ModifierKeys.Control: CopyImage(); break;
+            case Key.C when mods == (ModifierKeys.Control | ModifierKeys.Shift): CopyAndClose(); break;
+            case Key.V when mods == ModifierKeys.Control: Paste(); break;
             default: return;
         }
         e.Handled = true;

@@ -2,6 +2,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using Galrarel.Shared.Services;
 using SkiaSharp;
 using WelneRix.Models;
 using Windows.ApplicationModel.DataTransfer;
@@ -31,20 +32,27 @@ public static class ShareUI
         if (doc.Image == null) return false;
         try
         {
-            using var flat = ImageIO.Flatten(doc);
-            var dir = Path.Combine(Path.GetTempPath(), "GalrarelShare");
-            Directory.CreateDirectory(dir);
-            var safe = string.IsNullOrWhiteSpace(suggestedName) ? "Galrarel" : Path.GetFileNameWithoutExtension(suggestedName);
-            foreach (char c in Path.GetInvalidFileNameChars()) safe = safe.Replace(c, '_');
-            if (string.IsNullOrWhiteSpace(safe)) safe = "Galrarel";
-            var path = Path.Combine(dir, safe + ".png");
-            ImageIO.SaveFile(path, flat, 90, 80, 80);
-            return ShareFile(owner, path);
+            return ShareFile(owner, WriteTempPng(doc, suggestedName));
         }
         catch (Exception)
         {
             return false;
         }
+    }
+
+    /// <summary>The flattened document as a PNG in %TEMP%\GalrarelShare, named after
+    /// <paramref name="suggestedName"/>; the file that sharing and dragging out hand on.</summary>
+    public static string WriteTempPng(EditorDocument doc, string suggestedName)
+    {
+        using var flat = ImageIO.Flatten(doc);
+        var dir = Path.Combine(Path.GetTempPath(), "GalrarelShare");
+        Directory.CreateDirectory(dir);
+        var safe = string.IsNullOrWhiteSpace(suggestedName) ? "Galrarel" : Path.GetFileNameWithoutExtension(suggestedName);
+        foreach (char c in Path.GetInvalidFileNameChars()) safe = safe.Replace(c, '_');
+        if (string.IsNullOrWhiteSpace(safe)) safe = "Galrarel";
+        var path = Path.Combine(dir, safe + ".png");
+        ImageIO.SaveFile(path, flat, 90, 80, 80);
+        return path;
     }
 
     /// <summary>既存のファイルをそのまま共有する。</summary>
@@ -83,7 +91,7 @@ public static class ShareUI
             var path = _pendingPath;
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
-                args.Request.FailWithDisplayText("共有するファイルが見つかりません。");
+                args.Request.FailWithDisplayText(Loc.T("msg.shareEmpty"));
                 return;
             }
             args.Request.Data.Properties.Title = "Galrarel";
@@ -95,7 +103,7 @@ public static class ShareUI
         }
         catch (Exception)
         {
-            try { args.Request.FailWithDisplayText("共有データの準備に失敗しました。"); } catch { }
+            try { args.Request.FailWithDisplayText(Loc.T("msg.shareFail")); } catch { }
         }
         finally
         {
