@@ -11,20 +11,33 @@ using WelneRix.Services;
 namespace WelneRix;
 
 // Commands: copy, copy and close, paste, share and drag out; the status bar's copy path / copy
-// name and image properties.
+// name and image properties. The image commands are in MainWindow.Image.cs.
 public partial class MainWindow
 {
-    /// <summary>The texts of the Edit commands, their toolbar buttons and Share.</summary>
+    /// <summary>The texts of the Edit and Image commands, their toolbar buttons and Share.</summary>
     private void ApplyCommandText()
     {
         MenuShare.Header = Loc.T("menu.share");
         MenuCopy.Header = Loc.T("menu.copy");
         MenuCopyClose.Header = Loc.T("menu.copyClose");
         MenuPaste.Header = Loc.T("menu.paste");
+        MenuResize.Header = Loc.T("menu.resize");
+        MenuRotateCw.Header = Loc.T("menu.rotateCw");
+        MenuRotateCcw.Header = Loc.T("menu.rotateCcw");
+        MenuFlipH.Header = Loc.T("menu.flipH");
+        MenuFlipV.Header = Loc.T("menu.flipV");
+        MenuFlattenAnnotations.Header = Loc.T("menu.flattenAnnotations");
+        MenuMargin.Header = Loc.T("menu.margin");
 
         BtnCopy.ToolTip = Loc.T("tt.copy");
         BtnCopyClose.ToolTip = Loc.T("tt.copyClose");
         BtnPaste.ToolTip = Loc.T("tt.paste");
+        BtnRotateCw.ToolTip = Loc.T("tt.rotateCw");
+        BtnRotateCcw.ToolTip = Loc.T("tt.rotateCcw");
+        BtnFlipH.ToolTip = Loc.T("tt.flipH");
+        BtnFlipV.ToolTip = Loc.T("tt.flipV");
+        BtnResize.ToolTip = Loc.T("tt.resize");
+        BtnFlattenAnnotations.ToolTip = Loc.T("tt.flattenAnnotations");
         BtnShare.ToolTip = Loc.T("tt.share");
         BtnDragOut.ToolTip = Loc.T("tt.dragOut");
     }
