@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Galrarel.Shared.Dialogs;
 using Galrarel.Shared.Services;
 using SkiaSharp;
 using WelneRix.Dialogs;
@@ -10,11 +11,12 @@ using WelneRix.Services;
 
 namespace WelneRix;
 
-// Commands: copy, copy and close, paste, share and drag out; the status bar's copy path / copy
-// name and image properties. The image commands are in MainWindow.Image.cs.
+// Commands: copy, copy and close, paste, share and drag out; manual, settings and about; the
+// status bar's copy path / copy name and image properties. The image commands are in
+// MainWindow.Image.cs.
 public partial class MainWindow
 {
-    /// <summary>The texts of the Edit and Image commands, their toolbar buttons and Share.</summary>
+    /// <summary>The texts of the Edit, Image and Help commands, their toolbar buttons and Share.</summary>
     private void ApplyCommandText()
     {
         MenuShare.Header = Loc.T("menu.share");
@@ -28,6 +30,9 @@ public partial class MainWindow
         MenuFlipV.Header = Loc.T("menu.flipV");
         MenuFlattenAnnotations.Header = Loc.T("menu.flattenAnnotations");
         MenuMargin.Header = Loc.T("menu.margin");
+        MenuManual.Header = Loc.T("menu.manual");
+        MenuSettings.Header = Loc.T("menu.settings");
+        MenuAbout.Header = Loc.T("menu.about");
 
         BtnCopy.ToolTip = Loc.T("tt.copy");
         BtnCopyClose.ToolTip = Loc.T("tt.copyClose");
@@ -40,6 +45,7 @@ public partial class MainWindow
         BtnFlattenAnnotations.ToolTip = Loc.T("tt.flattenAnnotations");
         BtnShare.ToolTip = Loc.T("tt.share");
         BtnDragOut.ToolTip = Loc.T("tt.dragOut");
+        BtnMore.ToolTip = Loc.T("tt.more");
     }
 
     /// <summary>Copy: the image with its objects drawn in goes to the clipboard. False when there
@@ -143,6 +149,28 @@ public partial class MainWindow
         BtnDragOut.ReleaseMouseCapture();
         DragDrop.DoDragDrop(BtnDragOut, new DataObject(DataFormats.FileDrop, new[] { path }), DragDropEffects.Copy);
     }
+
+    private void Manual_Click(object sender, RoutedEventArgs e)
+    {
+        if (!BundledReadme.TryOpen()) AppMessage.Info(this, Loc.T("menu.manualMissing"), "Galrarel");
+    }
+
+    /// <summary>Settings: on OK the choices are stored, and the language and theme apply at once
+    /// to every text and brush of the window.</summary>
+    private void OpenSettings()
+    {
+        if (new SettingsWindow(App.Settings) { Owner = this }.ShowDialog() != true) return;
+        // A settings file that cannot be written keeps the choices for this session.
+        try { App.Settings.Save(); } catch { }
+        Loc.Apply(App.Settings.Language);
+        App.ApplyTheme(App.Settings.IsDark());
+        ApplyLocalText();
+        RefreshRecent();
+    }
+
+    private void Settings_Click(object sender, RoutedEventArgs e) => OpenSettings();
+
+    private void About_Click(object sender, RoutedEventArgs e) => AboutWindow.Show(this);
 
     private DispatcherTimer? _statusFlash;
 

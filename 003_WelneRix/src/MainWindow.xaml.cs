@@ -109,6 +109,8 @@ public partial class MainWindow : Window
             case Key.C when mods == ModifierKeys.Control: CopyImage(); break;
             case Key.C when mods == (ModifierKeys.Control | ModifierKeys.Shift): CopyAndClose(); break;
             case Key.V when mods == ModifierKeys.Control: Paste(); break;
+            // Alt combinations arrive as the System key.
+            case Key.System when e.SystemKey == Key.S && mods == ModifierKeys.Alt: OpenSettings(); break;
             default: return;
         }
         e.Handled = true;
