@@ -243,6 +243,7 @@ public static class AnnotationRenderer
                     case AnnoKind.Arrow:
                     case AnnoKind.Line:
                         DrawEndpointHandles(canvas, o.A, o.B, zoom, dipScale);
+                        DrawWidthHandle(canvas, ArrowWidthHandle(o.A, o.B, o.StrokeWidth, zoom, dipScale), zoom, dipScale);
                         break;
                     case AnnoKind.Brace:
                         DrawEndpointHandles(canvas, o.A, o.B, zoom, dipScale);

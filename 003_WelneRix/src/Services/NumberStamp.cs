@@ -72,11 +72,12 @@ public static class NumberStamp
         }
         // With no usable measurement the size falls back to 42% of the diameter.
         if (_sampleWidth < 1f)
-            return Math.Clamp(diameter * 0.42f, 8f, diameter);
+            return Math.Clamp(diameter * 0.42f, 8f, Math.Max(8f, diameter));
         // For example, if "88" measured 120 at 100pt, a 56 diameter gives 100 * 34.72 / 120, about
-        // 28.9.
+        // 28.9. Under a diameter of 10 the upper bound would fall below 8, so 8 is the floor of
+        // both bounds.
         float size = 100f * (diameter * 0.62f) / _sampleWidth;
-        return Math.Clamp(size, 8f, diameter * 0.8f);
+        return Math.Clamp(size, 8f, Math.Max(8f, diameter * 0.8f));
     }
 
     // Draws the stamp into `bounds` (a square in document units).

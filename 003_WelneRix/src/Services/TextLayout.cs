@@ -207,11 +207,12 @@ public static class TextLayout
         if (!o.ShowTextOutline)
             return 0f;
         // Stroke is 16% of the font size times the scale, with the scale floored at 0.55. It is
-        // clamped between 3 and max(2, 35% of fs); at fs 8 the upper bound 2.8 is below 3.
+        // clamped between 3 and max(2, 35% of fs); below fs 8.6 the upper bound is under 3 and
+        // wins, as in the renderer (at fs 8 the stroke is 2.8).
         double maxStroke = Math.Max(2.0, fontSize * 0.35);
         return (float)Math.Clamp(
             fontSize * 0.16 * Math.Max(0.55, o.OutlineScale),
-            3.0,
+            Math.Min(3.0, maxStroke),
             maxStroke);
     }
 
