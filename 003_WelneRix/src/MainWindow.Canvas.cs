@@ -68,8 +68,12 @@ public partial class MainWindow
                 canvas.Translate(MathF.Round((float)origin.X * dip), MathF.Round((float)origin.Y * dip));
                 canvas.Scale(tab.Zoom);
                 mips.Draw(canvas, tab.Zoom);
-                AnnotationRenderer.Draw(canvas, tab.Doc, tab.Selected, null, null, false, tab.Zoom, dip, -1,
-                    null, surface, w, h, false, false);
+                // The object being drawn, the crop, the caption typed in place, and the cheap paths
+                // while the mouse drags.
+                bool dragging = _gesture != Gesture.None;
+                AnnotationRenderer.Draw(canvas, tab.Doc, tab.Selected, CropShown, _draft, false, tab.Zoom, dip,
+                    InlineIndex(tab), null, surface, w, h, dragging, dragging);
+                DrawToolOverlay(canvas, tab);
             }
             canvas.Flush();
             _frame.AddDirtyRect(new Int32Rect(0, 0, w, h));

@@ -123,6 +123,7 @@ public partial class MainWindow
         _syncingFormat = true;
         FormatBox.SelectedIndex = tab.Doc.KeepObjects ? 1 : 0;
         _syncingFormat = false;
+        ShowToolState();
     }
 
     /// <summary>Asks to save a changed tab. False means keep it: Cancel, or the save did not

@@ -10,7 +10,8 @@ namespace WelneRix;
 
 /// <summary>
 /// The editor window: menu bar, toolbar, tool rail, tabs (one <see cref="EditorDocument"/> each),
-/// canvas and status bar. The partial files split it by concern: Tabs, Files, Canvas, Commands.
+/// canvas and status bar. The partial files split it by concern: Tabs, Files, Canvas, Commands,
+/// Undo, Tools (the rail), Input (the canvas mouse) and Text.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -18,6 +19,7 @@ public partial class MainWindow : Window
     {
         // The rail's named elements exist once InitializeComponent has built it.
         InitializeComponent();
+        WireTools();
         ApplyLocalText();
         RefreshRecent();
         // An empty tab until a file opens.
@@ -87,6 +89,7 @@ public partial class MainWindow : Window
         CtxCopyName.Header = Loc.T("status.copyName");
         CtxImageInfo.Header = Loc.T("status.imageInfo");
         Rail.ToolRailScroll.ApplyLocalText();
+        ApplyRailText();
 
         // Tab names and the status bar carry status.untitled and status.info.
         foreach (var tab in _tabs) RefreshTab(tab);
@@ -105,6 +108,8 @@ public partial class MainWindow : Window
             case Key.S when mods == (ModifierKeys.Control | ModifierKeys.Shift): SaveAs(tab); break;
             case Key.Z when mods == ModifierKeys.Control: Undo(); break;
             case Key.Y when mods == ModifierKeys.Control: Redo(); break;
+            case Key.D when mods == ModifierKeys.Control: DuplicateSelected(); break;
+            case Key.Delete when mods == ModifierKeys.None: DeleteSelected(); break;
             default: return;
         }
         e.Handled = true;
