@@ -10,7 +10,8 @@ namespace WelneRix;
 
 /// <summary>
 /// The editor window: menu bar, toolbar, tool rail, tabs (one <see cref="EditorDocument"/> each),
-/// canvas and status bar. The partial files split it by concern: Tabs, Files, Canvas, Commands.
+/// canvas and status bar. The partial files split it by concern: Tabs, Files, Canvas, Commands,
+/// Undo, Tools (the rail), Input (the canvas mouse) and Text.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -18,6 +19,7 @@ public partial class MainWindow : Window
     {
         // The rail's named elements exist once InitializeComponent has built it.
         InitializeComponent();
+        WireTools();
         ApplyLocalText();
         RefreshRecent();
         // An empty tab until a file opens.
@@ -88,6 +90,7 @@ public partial class MainWindow : Window
         CtxImageInfo.Header = Loc.T("status.imageInfo");
         ApplyCommandText();
         Rail.ToolRailScroll.ApplyLocalText();
+        ApplyRailText();
 
         // Tab names and the status bar carry status.untitled and status.info.
         foreach (var tab in _tabs) RefreshTab(tab);
@@ -96,7 +99,8 @@ public partial class MainWindow : Window
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
-        if (e.Handled || _current is not { } tab) return;
+        // While a caption is typed in place, its keys stay with it (Ctrl+Shift+C would close the tab).
+        if (e.Handled || _inlineBox != null || _current is not { } tab) return;
         var mods = Keyboard.Modifiers;
         switch (e.Key)
         {
@@ -106,6 +110,8 @@ public partial class MainWindow : Window
             case Key.S when mods == (ModifierKeys.Control | ModifierKeys.Shift): SaveAs(tab); break;
             case Key.Z when mods == ModifierKeys.Control: Undo(); break;
             case Key.Y when mods == ModifierKeys.Control: Redo(); break;
+            case Key.D when mods == ModifierKeys.Control: DuplicateSelected(); break;
+            case Key.Delete when mods == ModifierKeys.None: DeleteSelected(); break;
             case Key.C when mods == ModifierKeys.Control: CopyImage(); break;
             case Key.C when mods == (ModifierKeys.Control | ModifierKeys.Shift): CopyAndClose(); break;
             case Key.V when mods == ModifierKeys.Control: Paste(); break;
