@@ -33,7 +33,6 @@ public static class MonitorLayout
 {
     private const int MdtEffectiveDpi = 0;
     private const uint MonitorDefaultToNearest = 2;
-    private static readonly nint HwndTopmost = -1;
 
     [DllImport("user32.dll")]
     private static extern nint MonitorFromPoint(NativeMethods.POINT pt, uint flags);
@@ -216,7 +215,9 @@ public static class MonitorLayout
     }
 
     // Sets the DIP size for the target monitor now, and the exact physical bounds once the window
-    // has a handle and whenever a DPI change has made WPF rescale it.
+    // has a handle and whenever a DPI change has made WPF rescale it. The z-order stays as WPF made
+    // it (a Topmost window is created topmost): the re-pin after a DPI change runs after later
+    // windows were shown, and raising the pane then would cover them (the OCR toolbar under its dim pane).
     private static void Pin(Window w, int left, int top, int width, int height, double scale)
     {
         w.WindowStartupLocation = WindowStartupLocation.Manual;
@@ -229,8 +230,8 @@ public static class MonitorLayout
         {
             var hwnd = new WindowInteropHelper(w).Handle;
             if (hwnd != 0)
-                NativeMethods.SetWindowPos(hwnd, w.Topmost ? HwndTopmost : 0, left, top, width, height,
-                    NativeMethods.SwpNoActivate | (w.Topmost ? 0 : NativeMethods.SwpNoZOrder));
+                NativeMethods.SetWindowPos(hwnd, 0, left, top, width, height,
+                    NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
         }
         w.SourceInitialized += (_, _) => Apply();
         w.DpiChanged += (_, _) => w.Dispatcher.BeginInvoke(Apply);
