@@ -164,12 +164,14 @@ public partial class App : System.Windows.Application
         {
             _settingsWindow = null;
         }
+        // Also after Cancel: a HotkeyBox that still had focus when the dialog closed never lost it,
+        // so the hotkeys it suspended are registered again here.
+        RegisterHotkeys();
         if (ok != true)
             return;
         Loc.Apply(Settings.Language);
         if (_tray is not null)
             _tray.Text = Loc.T("app.name");
-        RegisterHotkeys();
     }
 
     /// <summary>Unregistered while a HotkeyBox records, so the combination reaches the box.</summary>
