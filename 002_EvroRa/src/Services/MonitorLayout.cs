@@ -33,6 +33,7 @@ public static class MonitorLayout
 {
     private const int MdtEffectiveDpi = 0;
     private const uint MonitorDefaultToNearest = 2;
+    private static readonly nint HwndTopmost = -1;
 
     [DllImport("user32.dll")]
     private static extern nint MonitorFromPoint(NativeMethods.POINT pt, uint flags);
@@ -173,8 +174,10 @@ public static class MonitorLayout
                 top = r.Bottom - g - own.Height;
             int left = Math.Clamp(r.Left, a.Left, Math.Max(a.Left, a.Right - own.Width));
             top = Math.Clamp(top, a.Top, Math.Max(a.Top, a.Bottom - own.Height));
-            NativeMethods.SetWindowPos(hwnd, 0, left, top, 0, 0,
-                NativeMethods.SwpNoSize | NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate);
+            // A topmost window is raised as well: inside the bottom edge it lies on the rectangle's
+            // window, which may have been activated after it was shown (the OCR host).
+            NativeMethods.SetWindowPos(hwnd, w.Topmost ? HwndTopmost : 0, left, top, 0, 0,
+                NativeMethods.SwpNoSize | NativeMethods.SwpNoActivate | (w.Topmost ? 0 : NativeMethods.SwpNoZOrder));
         };
     }
 
