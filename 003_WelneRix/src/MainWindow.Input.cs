@@ -47,7 +47,14 @@ public partial class MainWindow
     {
         CanvasScroll.MouseLeftButtonDown += Canvas_MouseDown;
         CanvasScroll.MouseMove += Canvas_MouseMove;
-        CanvasScroll.MouseLeftButtonUp += (_, _) => EndGesture();
+        CanvasScroll.MouseLeftButtonUp += (_, _) =>
+        {
+            EndGesture();
+            // A stamp click without a pick opens the list here: a light-dismiss flyout opened while
+            // the button is down closes again on its release.
+            if (_tool == ToolKind.Stamp && _stampGlyph == null && _current is { Doc.Image: not null })
+                OpenPopup(Rail.EmojiPopup);
+        };
         // Losing the mouse mid-drag (another window, a dialog) ends the gesture where it stands.
         CanvasScroll.LostMouseCapture += (_, _) => EndGesture();
         _applyButton = OverlayButton("\uE73E", ApplyRegion);
@@ -289,14 +296,11 @@ public partial class MainWindow
         EndEdit();
     }
 
-    /// <summary>The picked emoji as a picture centred on the click; without a pick the list opens.</summary>
+    /// <summary>The picked emoji as a picture centred on the click; without a pick the list opens
+    /// at the release.</summary>
     private void PlaceStamp(DocTab tab, SKPoint p)
     {
-        if (_stampGlyph is not { } emoji)
-        {
-            OpenPopup(Rail.EmojiPopup);
-            return;
-        }
+        if (_stampGlyph is not { } emoji) return;
         var glyph = RenderGlyph(emoji);
         float scale = StampSize / Math.Max(glyph.Width, glyph.Height);
         float w = glyph.Width * scale, h = glyph.Height * scale;
