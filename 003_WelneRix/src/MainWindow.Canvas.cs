@@ -75,6 +75,8 @@ public partial class MainWindow
                     InlineIndex(tab), null, surface, w, h, dragging, dragging);
                 DrawToolOverlay(canvas, tab);
             }
+            // An empty tab still hides the ✓ / × of an area that its tab change dropped.
+            else PlaceOverlay();
             canvas.Flush();
             _frame.AddDirtyRect(new Int32Rect(0, 0, w, h));
         }
