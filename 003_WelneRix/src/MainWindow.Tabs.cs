@@ -130,6 +130,9 @@ public partial class MainWindow
     /// happen.</summary>
     private bool ConfirmClose(DocTab tab)
     {
+        // A caption still typed in place (closed from the title bar or the toolbar, which take no
+        // focus) joins its document first, so the question covers it.
+        CommitInline();
         if (!tab.Doc.Dirty) return true;
         SelectTab(tab);
         return AppMessage.YesNoCancel(this, Loc.T("msg.saveChanges"), TabName(tab)) switch
