@@ -57,6 +57,9 @@ public partial class MainWindow
         };
         // Losing the mouse mid-drag (another window, a dialog) ends the gesture where it stands.
         CanvasScroll.LostMouseCapture += (_, _) => EndGesture();
+        // The toolbar takes no focus, so a click on it finishes a caption typed in place as a click
+        // elsewhere does; an undo or a rotation would otherwise act on the document without it.
+        ToolBarPanel.PreviewMouseLeftButtonDown += (_, _) => CommitInline();
         _applyButton = OverlayButton("\uE73E", ApplyRegion);
         _cancelButton = OverlayButton("\uE711", () =>
         {
