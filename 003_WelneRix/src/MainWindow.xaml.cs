@@ -84,6 +84,10 @@ public partial class MainWindow : Window
         BtnZoom100.ToolTip = Loc.T("tt.zoom100");
         FormatPng.Content = Loc.T("save.png");
         FormatPngObjects.Content = Loc.T("save.pngObjects");
+        // A combo box keeps showing the old text of its selected item; RefreshTab below selects it again.
+        _syncingFormat = true;
+        FormatBox.SelectedIndex = -1;
+        _syncingFormat = false;
 
         CtxCopyPath.Header = Loc.T("status.copyPath");
         CtxCopyName.Header = Loc.T("status.copyName");
