@@ -47,7 +47,8 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        FeatureTrial.Prepare(e.Args);
+        // Only the first-launch stamp; no start switch passes the trial.
+        FeatureTrial.Prepare(Array.Empty<string>());
         StoreLicense.BeginQuery();
 
         _single = new Mutex(true, @"Local\EvroRa.SingleInstance", out bool first);

@@ -48,8 +48,8 @@ public partial class App : System.Windows.Application
             Shutdown();
             return;
         }
-        // The trial stamp and the Store add-on query, behind the expiry check.
-        FeatureTrial.Prepare(e.Args);
+        // The trial stamp and the Store add-on query, behind the expiry check; no start switch passes the trial.
+        FeatureTrial.Prepare(Array.Empty<string>());
         StoreLicense.BeginQuery();
 
         base.OnStartup(e);
@@ -70,7 +70,7 @@ public partial class App : System.Windows.Application
                 }));
             var main = new MainWindow();
             main.Show();
-            // A file on the command line opens in the first tab; --switches (e.g. --msstore-*) are
+            // A file on the command line opens in the first tab; --switches are
             // skipped. Opened after Show, so its messages have an owner.
             if (e.Args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) is string file)
                 main.OpenPath(file);

@@ -70,9 +70,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Paste: a PDF file on the clipboard goes through Open (the trial gate, then the import). A
-    /// picture becomes the image of an empty tab, or else a picture object in the middle of the
-    /// current image, selected, as one undo step.
+    /// Paste: a PDF file on the clipboard goes through Open (the trial gate, then the import); a
+    /// copied icon meets the same gate. A picture becomes the image of an empty tab, or else a
+    /// picture object in the middle of the current image, selected, as one undo step.
     /// </summary>
     private void Paste()
     {
@@ -80,6 +80,13 @@ public partial class MainWindow
         if (ImageIO.ClipboardPdfPath() is { } pdf)
         {
             OpenPath(pdf);
+            return;
+        }
+        // A copied file that only the full version opens (an icon) meets Open's trial gate too.
+        if (FeatureTrial.IsLimited && ImageIO.ClipboardFileList() is { } files
+            && files.Any(f => File.Exists(f) && FeatureTrial.IsPaidOpenPath(f)))
+        {
+            FeatureTrial.Explain(this);
             return;
         }
         SKBitmap? bmp;

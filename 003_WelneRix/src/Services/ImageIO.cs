@@ -296,7 +296,7 @@ public static class ImageIO
     }
 
     /// <summary>File paths from the clipboard's file drop list, if any.</summary>
-    private static string[]? ClipboardFileList()
+    internal static string[]? ClipboardFileList()
     {
         try
         {
