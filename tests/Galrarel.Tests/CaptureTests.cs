@@ -38,6 +38,8 @@ public class CaptureTests
         Assert.Equal("Ctrl+Shift+S", HotkeyParser.Format(6, 0x53));
         Assert.Equal("", HotkeyParser.Format(2, 0x10));        // Shift alone is no main key
         Assert.Equal("", HotkeyParser.Format(0x10, 0x53));     // unknown modifier bit
+        foreach (var vk in new uint[] { 0x09, 0x0D, 0x1B })      // Tab, Enter, Esc: HotkeyBox ignores them
+            Assert.Equal("", HotkeyParser.Format(0, vk));
         Assert.True(HotkeyParser.TryParse(" ctrl + alt + f5 ", out var mm, out var vv));
         Assert.Equal((3u, 0x74u), (mm, vv));
         Assert.False(HotkeyParser.TryParse("Ctrl+", out _, out _));

@@ -12,7 +12,7 @@ public static class HotkeyParser
 
     private static readonly Dictionary<uint, string> Named = new()
     {
-        [0x09] = "Tab", [0x0D] = "Enter", [0x13] = "Pause", [0x1B] = "Esc", [0x20] = "Space",
+        [0x13] = "Pause", [0x20] = "Space",
         [0x21] = "PageUp", [0x22] = "PageDown", [0x23] = "End", [0x24] = "Home",
         [0x25] = "Left", [0x26] = "Up", [0x27] = "Right", [0x28] = "Down",
         [0x2C] = "PrintScreen", [0x2D] = "Insert", [0x2E] = "Delete",
@@ -21,7 +21,8 @@ public static class HotkeyParser
         [0xDB] = "[", [0xDC] = "\\", [0xDD] = "]", [0xDE] = "'",
     };
 
-    /// <summary>The gesture text; "" for a key without a name here, a modifier key or unknown modifier bits.</summary>
+    /// <summary>The gesture text; "" for a key without a name here (Tab, Enter and Esc among them,
+    /// which HotkeyBox then ignores), a modifier key or unknown modifier bits.</summary>
     public static string Format(uint modifiers, uint vk)
     {
         if ((modifiers & ~0xFu) != 0 || KeyName(vk) is not { } key)
