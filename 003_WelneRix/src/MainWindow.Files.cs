@@ -54,11 +54,13 @@ public partial class MainWindow
 
     /// <summary>
     /// Opens a file in a tab: the trial gate first, PDFs through the import, a Galrarel PNG with its
-    /// objects, anything else as a flat image. A capture opens untitled and stays off the recent
-    /// list. Every failure ends in msg.openFail.
+    /// objects, anything else as a flat image. A capture opens untitled and changed, and stays off
+    /// the recent list. Every failure ends in msg.openFail.
     /// </summary>
     public void OpenPath(string path, bool asCapture = false)
     {
+        // A relative command-line path is made full, so the tab and the recent list find it from any folder.
+        path = Path.GetFullPath(path);
         if (FeatureTrial.IsLimited && FeatureTrial.IsPaidOpenPath(path))
         {
             FeatureTrial.Explain(this);
@@ -78,7 +80,12 @@ public partial class MainWindow
             AppMessage.Warning(this, Loc.T("msg.openFail"), "Galrarel");
             return;
         }
-        if (asCapture) doc.Path = null;
+        if (asCapture)
+        {
+            // A handed-over capture was never saved, so it opens as changed and the close prompts cover it.
+            doc.Path = null;
+            doc.Dirty = true;
+        }
         else Remember(path);
         ShowInTab(doc);
     }

@@ -23,8 +23,9 @@ public partial class MainWindow
     private Annotation? _draft;
     private SKPoint _dragStart;
     private HandleKind _handle;
-    /// <summary>The dragged object's geometry when the drag began.</summary>
-    private (SKRect Bounds, SKPoint A, SKPoint B, SKPoint Tip) _orig;
+    /// <summary>The dragged object's geometry when the drag began, with its width and the press's
+    /// distance from its line.</summary>
+    private (SKRect Bounds, SKPoint A, SKPoint B, SKPoint Tip, float Width, float Off) _orig;
     /// <summary>How far a move has shifted the object so far.</summary>
     private SKPoint _moved;
     /// <summary>The drag has changed the document, so its undo step is open.</summary>
@@ -389,7 +390,7 @@ public partial class MainWindow
         }
         _gesture = Gesture.Object;
         _handle = handle;
-        _orig = (o.Bounds, o.A, o.B, o.CalloutTip);
+        _orig = (o.Bounds, o.A, o.B, o.CalloutTip, o.StrokeWidth, LineDistance(o, p));
         _moved = SKPoint.Empty;
         _stepOpen = _snapX = _snapY = _gapOn = false;
     }
@@ -499,9 +500,10 @@ public partial class MainWindow
             case HandleKind.B: o.B = p; break;
             case HandleKind.Tip: o.CalloutTip = p; break;
             case HandleKind.Width:
-                // The grip sits 10 DIP plus 0.55 × width off the line (ArrowWidthHandle).
-                float off = Math.Abs((o.B.X - o.A.X) * (p.Y - o.A.Y) - (o.B.Y - o.A.Y) * (p.X - o.A.X)) / Math.Max(SKPoint.Distance(o.A, o.B), 1e-3f);
-                o.StrokeWidth = MathF.Round(Math.Clamp((off - ChromeSize(10f)) / 0.55f, StrokeMin, StrokeMax));
+                // The grip moves 0.55 × the width change off the line (ArrowWidthHandle), counted
+                // from where it was pressed.
+                float change = (LineDistance(o, p) - _orig.Off) / 0.55f;
+                o.StrokeWidth = MathF.Round(Math.Clamp(_orig.Width + change, StrokeMin, StrokeMax));
                 break;
             default:
                 float l = b.Left, t = b.Top, r = b.Right, bt = b.Bottom;
@@ -521,6 +523,10 @@ public partial class MainWindow
         }
         ShowSlider();
     }
+
+    /// <summary>The point's distance from the object's line through A and B.</summary>
+    private static float LineDistance(Annotation o, SKPoint p)
+        => Math.Abs((o.B.X - o.A.X) * (p.Y - o.A.Y) - (o.B.Y - o.A.Y) * (p.X - o.A.X)) / Math.Max(SKPoint.Distance(o.A, o.B), 1e-3f);
 
     /// <summary>A text or number move lines up with the other texts and numbers (NumberAlign.Snap);
     /// with Shift it takes the gap hints (NearestGap) instead. Both leave guides to draw.</summary>

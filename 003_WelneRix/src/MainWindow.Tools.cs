@@ -478,10 +478,10 @@ public partial class MainWindow
 
     // ---- numbers and emoji ----
 
-    /// <summary>The next number from the flyout; anything but 1..99 keeps the old one.</summary>
+    /// <summary>The next number from the flyout; anything but 1..99, or an empty tab, keeps the old one.</summary>
     private void SetNextNumber(string text)
     {
-        if (_current is not { } tab || !NumberStamp.TryParse(text, out int next) || next == tab.Doc.NextNumber) return;
+        if (_current is not { Doc.Image: not null } tab || !NumberStamp.TryParse(text, out int next) || next == tab.Doc.NextNumber) return;
         BeginEdit();
         tab.Doc.NextNumber = next;
         EndEdit();
