@@ -100,7 +100,7 @@ public static class OcrText
     /// </summary>
     public static string FormatForClipboard(string? text, bool removeLineBreaks)
     {
-        text = ToHalfwidthLatin(text);
+        text = ToHalfwidthLatin(text ?? "");
         if (!removeLineBreaks) return text;
         // CR LF and lone CR are both turned into LF first, so every line break splits. Blank lines
         // and padding are dropped before joining.

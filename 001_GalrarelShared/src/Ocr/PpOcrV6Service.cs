@@ -511,8 +511,9 @@ public static class PpOcrV6Service
                 IntraOpNumThreads = Math.Max(1, Environment.ProcessorCount / 2),
             };
             _dict = File.ReadAllLines(Beside(DictFile));
-            _det = new InferenceSession(Beside(DetFile), so);
-            _rec = new InferenceSession(Beside(RecFile), so);
+            // A session already loaded by an earlier, failed attempt is kept, not loaded again.
+            _det ??= new InferenceSession(Beside(DetFile), so);
+            _rec ??= new InferenceSession(Beside(RecFile), so);
         }
     }
 

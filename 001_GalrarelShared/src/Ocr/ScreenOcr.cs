@@ -15,8 +15,8 @@ public static class ScreenOcr
             try
             {
                 var recognized = await PpOcrV6Service.RecognizeAsync(bmp);
-                // Exceptions and a null page both fall through to Windows OCR, so a result is
-                // always returned from one of the two engines.
+                // Exceptions and a null page both fall through to Windows OCR; when that finds no
+                // recognizer either, the page stays null and callers report the language missing.
                 if (recognized is not null)
                     return new OcrRecognition(recognized, OcrEngineChoice.PpOcrV6);
             }
