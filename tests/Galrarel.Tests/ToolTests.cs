@@ -224,6 +224,17 @@ public class ToolTests
     }
 
     [Fact]
+    public void ZoomedOutViewKeepsTheColoursOfAnRgbaPicture()
+    {
+        using var full = new SKBitmap(new SKImageInfo(64, 64, SKColorType.Rgba8888, SKAlphaType.Premul));
+        full.Erase(SKColors.Red);
+        using var mips = DisplayMips.FromFull(full)!;
+        using var drawn = new SKBitmap(new SKImageInfo(32, 32, SKColorType.Bgra8888, SKAlphaType.Premul));
+        using (var canvas = new SKCanvas(drawn)) mips.Draw(canvas, SKRect.Create(0, 0, 32, 32), 32);
+        Assert.Equal(SKColors.Red, drawn.GetPixel(16, 16));
+    }
+
+    [Fact]
     public void CloneLeavesTheEarlierStateUntouched()
     {
         var image = new SKBitmap(4, 4);

@@ -147,7 +147,10 @@ public static class ImageIO
             }
         }
 
-        return best == null ? null : Normalize(FromBitmapSource(best, forceOpaque: false));
+        if (best == null) return null;
+        // Normalize always returns a copy, so the converted frame is disposed here.
+        using var converted = FromBitmapSource(best, forceOpaque: false);
+        return Normalize(converted);
     }
 
     /// <summary>

@@ -42,8 +42,8 @@ public static class PdfRaster
         // HRESULT は英語メッセージでも検知（HRESULT のみの例外でも拾う）。
         for (Exception? e = ex; e != null; e = e.InnerException)
         {
-            if (e.HResult is unchecked((int)0x80070005) or unchecked((int)0x8007052B)
-                or unchecked((int)0x8007052E))
+            // Access denied (0x80070005) is a file error, not a password one, so it is not counted.
+            if (e.HResult is unchecked((int)0x8007052B) or unchecked((int)0x8007052E))
                 return true;
             var m = e.Message;
             if (m.Contains("password", StringComparison.OrdinalIgnoreCase) ||

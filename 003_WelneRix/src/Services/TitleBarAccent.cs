@@ -177,21 +177,23 @@ public static class TitleBarAccent
     /// </summary>
     private static void UseClassBrush(IntPtr hwnd, bool dark)
     {
-        // A new brush is created on every call. The previous one is deleted only after the class
-        // points at the new one.
+        // A new brush is created on every call. The one this window's class held before is deleted
+        // only after the class points at the new one.
         IntPtr brush = CreateSolidBrush(ColorRef(dark ? "#2F2F34" : "#F0F0F3"));
         if (brush == IntPtr.Zero) return;
 
         // SetClassLongPtrW exists only as a 64-bit export; 32-bit processes must use
         // SetClassLongW.
+        IntPtr previous;
         if (IntPtr.Size == 8)
-            SetClassLongPtr64(hwnd, GclpHbrBackground, brush);
+            previous = SetClassLongPtr64(hwnd, GclpHbrBackground, brush);
         else
-            SetClassLong32(hwnd, GclpHbrBackground, brush.ToInt32());
+            previous = SetClassLong32(hwnd, GclpHbrBackground, brush.ToInt32());
 
-        // _classBrush is shared by every window, because the class brush is shared too.
-        if (_classBrush != IntPtr.Zero)
-            DeleteObject(_classBrush);
+        // Each window has its own class, so the brush deleted is the one the class gave back; a
+        // stock brush is left alone by DeleteObject. _classBrush keeps the newest for the fills.
+        if (previous != IntPtr.Zero)
+            DeleteObject(previous);
         _classBrush = brush;
     }
 

@@ -121,7 +121,9 @@ internal sealed class DisplayMips : IDisposable
         // side is clamped to at least 1.
         if (src.Width < 2 && src.Height < 2) return null;
         int w = Math.Max(1, src.Width / 2), h = Math.Max(1, src.Height / 2);
-        var info = new SKImageInfo(w, h, SKColorType.Bgra8888, src.AlphaType);
+        // The reduction keeps the source's colour type, so the bytes averaged below keep their
+        // channel order.
+        var info = new SKImageInfo(w, h, src.ColorType, src.AlphaType);
         var dst = new SKBitmap(info);
         using (var sp = src.PeekPixels()) using (var dp = dst.PeekPixels())
         {
