@@ -98,7 +98,7 @@ public sealed class HotkeyBox : TextBox
         var key = e.Key == VKeys.System ? e.SystemKey : e.Key;
 
         // A lone Backspace or Delete clears the shortcut (it is disabled then).
-        if (key is VKeys.Back or VKeys.Delete)
+        if (key is VKeys.Back or VKeys.Delete && Keyboard.Modifiers == ModifierKeys.None)
         {
             Gesture = "";
             RefreshText();

@@ -178,17 +178,18 @@ internal static class DesktopIconVisibility
         // With no view found, or a send that timed out or failed, routed stays false.
         var routed = defView != nint.Zero && SendToggle(defView);
 
-        // A failed route falls back to the shell notification.
-        if (!routed)
-        {
-            RefreshShell();
-        }
-
         // The registry is written even after a successful toggle, so the flag matches the
         // requested state either way.
         if (!WriteRegistry(hidden))
         {
             return false;
+        }
+
+        // A failed route falls back to the shell notification, sent after the write so Explorer
+        // rereads the new flag.
+        if (!routed)
+        {
+            RefreshShell();
         }
 
         // One bounded wait on the surface's own visibility - the grid can lag

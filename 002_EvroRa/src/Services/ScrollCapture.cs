@@ -234,15 +234,16 @@ public static class ScrollCapture
                                 SKBitmap? back = null;
                                 bool held = false;
                                 // Up to four reverse notches are tried, because one reverse notch
-                                // may not fully undo an overshoot.
+                                // may not fully undo an overshoot. Like finishing's settle, these
+                                // waits ignore finishRequested, so each notch settles before its shot.
                                 for (int back_try = 0; back_try < 4 && !held; back_try++)
                                 {
                                     WheelAt(cx, cy, -wheel);
-                                    if (!await Delay(SettleMs, finishRequested, cancel)
+                                    if (!await Delay(SettleMs, null, cancel)
                                         .ConfigureAwait(false) && cancel.IsCancellationRequested)
                                         break;
                                     back?.Dispose();
-                                    back = await CapturePair(region, finishRequested, cancel)
+                                    back = await CapturePair(region, null, cancel)
                                         .ConfigureAwait(false);
                                     if (back is null) break;
                                     // The page returned to the previous frame, so a smaller notch
@@ -731,7 +732,7 @@ public static class ScrollCapture
     {
         if (!Usable(bmp)) return Array.Empty<byte>();
         var gray = new byte[bmp.Width * bmp.Height];
-        var pm = bmp.PeekPixels();
+        using var pm = bmp.PeekPixels();
         if (pm is null) return gray;
 
         int rowBytes = pm.RowBytes;
