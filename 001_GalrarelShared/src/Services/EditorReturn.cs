@@ -40,24 +40,24 @@ public static class EditorReturn
             var dir = RequestDir;
             if (!Directory.Exists(dir))
                 return null;
-            string? newest = null;
-            var newestTime = DateTime.MaxValue;
+            string? oldest = null;
+            var oldestTime = DateTime.MaxValue;
             foreach (var file in Directory.EnumerateFiles(dir, "*.pid"))
             {
                 DateTime stamp;
                 try { stamp = File.GetLastWriteTimeUtc(file); }
                 catch { continue; }
-                if (stamp < newestTime)
+                if (stamp < oldestTime)
                 {
-                    newestTime = stamp;
-                    newest = file;
+                    oldestTime = stamp;
+                    oldest = file;
                 }
             }
-            if (newest == null)
+            if (oldest == null)
                 return null;
 
-            var text = File.ReadAllText(newest).Trim();
-            try { File.Delete(newest); } catch { }
+            var text = File.ReadAllText(oldest).Trim();
+            try { File.Delete(oldest); } catch { }
             return int.TryParse(text, out var pid) && pid > 0 ? pid : null;
         }
         catch
