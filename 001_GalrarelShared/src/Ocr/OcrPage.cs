@@ -125,9 +125,9 @@ public static class OcrText
         // sorted copy.
         if (string.IsNullOrEmpty(lineText) || ocrWords.Count == 0) return ocrWords;
         var ordered = ocrWords.OrderBy(static w => w.X).ToList();
-        var treeNow = ToHalfwidthLatin(string.Concat(ordered.Select(static w => w.Text)));
+        var wordsText = ToHalfwidthLatin(string.Concat(ordered.Select(static w => w.Text)));
         // The order of the input list is never changed; the sorted copy is what gets returned.
-        if (string.Equals(lineText, treeNow, StringComparison.Ordinal)) return ordered;
+        if (string.Equals(lineText, wordsText, StringComparison.Ordinal)) return ordered;
 
         var result = new List<OcrWord>();
         var cursor = 0;
