@@ -207,7 +207,7 @@ public static class OcrText
     /// <summary>
     /// Folds fullwidth Latin letters, digits and punctuation to their ASCII forms.
     /// </summary>
-    public static string CompactCjkSpaces(string? text) => ToHalfwidthLatin(text);
+    public static string FoldFullwidthLatin(string? text) => ToHalfwidthLatin(text);
 
     private static string ToHalfwidthLatin(string? text)
     {

@@ -72,9 +72,9 @@ public static class WindowsOcrService
 
             var rawLine = line.Text ?? "";
             // Space-joined languages keep the recogniser's line text; others are rebuilt from
-            // words, or have CJK spaces compacted when the line has no words.
+            // words, or have fullwidth Latin folded when the line has no words.
             var lineText = spaceJoined || lineWords.Count == 0
-                ? (spaceJoined ? rawLine : OcrText.CompactCjkSpaces(rawLine))
+                ? (spaceJoined ? rawLine : OcrText.FoldFullwidthLatin(rawLine))
                 : OcrText.JoinLine(lineWords, resolvedTag);
             lineTexts.Add(lineText);
             // Glyph alignment runs only for languages not joined by spaces, after the line text is
