@@ -20,10 +20,10 @@ public static class PpOcrV6Languages
         if (full.StartsWith("sr", StringComparison.OrdinalIgnoreCase))
             return full.Contains("Latn", StringComparison.OrdinalIgnoreCase);
         // Lookup ignores case, so the matched two-letter code is independent of culture casing.
-        return Latin.Contains(ci.TwoLetterISOLanguageName);
+        return Supported.Contains(ci.TwoLetterISOLanguageName);
     }
 
-    private static readonly HashSet<string> Latin = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> Supported = new(StringComparer.OrdinalIgnoreCase)
     {
         "en", "fr", "de", "it", "es", "pt", "nl", "pl", "ro", "cs", "sv", "no",
         "nb", "nn", "da", "fi", "hu", "tr", "vi", "id", "ms", "az", "af",
