@@ -5,7 +5,7 @@ using System.Reflection;
 namespace Galrarel.Shared.About;
 
 /// <summary>
-/// アプリケーション情報ダイアログを構成する文字列の取得層。
+/// Reads the strings that make up the About dialog.
 /// </summary>
 public static class AboutContent
 {
@@ -24,8 +24,8 @@ public static class AboutContent
     public static Data Load()
         => Load(Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly());
 
-    // DLL 単体テストからはエントリアセンブリが testhost になるため、アセンブリ引数を
-    // 差し替えて Load の組み立て（フォールバック）を検証できるようにする。
+    // Under DLL unit tests the entry assembly is testhost, so the assembly is a parameter that
+    // lets a test check how Load puts the data together (the fallbacks).
     public static Data Load(Assembly entry)
     {
         FileVersionInfo? info = TryVersionInfo();
@@ -41,8 +41,8 @@ public static class AboutContent
             FallbackNote);
     }
 
-    // エントリ EXE は常にアプリ本体なので AssemblyName を最優先し、欠ける時だけ
-    // ProductName にフォールバックする。
+    // The entry EXE is always the program itself, so AssemblyName comes first, and ProductName
+    // only when it is missing.
     public static string EntryProductName(Assembly entry, FileVersionInfo? info = null)
     {
         string assemblyName = entry.GetName().Name ?? "";
@@ -59,8 +59,8 @@ public static class AboutContent
         return FirstNonEmpty(info?.ProductName, BrandName);
     }
 
-    // ProductVersion は '+' 以降にコミットハッシュを含み得るため、その前だけを使う。
-    // 欠ける時は FileVersion、AssemblyVersion の順にフォールバックする。
+    // ProductVersion may carry a commit hash after '+', so only the part before it is used.
+    // When it is missing, FileVersion and then AssemblyVersion are used.
     public static string GetVersionString(
         FileVersionInfo? info,
         Assembly entry)

@@ -8,7 +8,7 @@ using SkiaSharp;
 
 namespace Galrarel.Shared.Ocr;
 
-/// <summary>PP-OCRv6 Small ONNX modelleriyle çalışan yerel OCR motoru.</summary>
+/// <summary>The local OCR engine that runs the PP-OCRv6 Small ONNX models.</summary>
 public static class PpOcrV6Service
 {
     private const string DetFile = "ppocrv6-small-det.onnx";
@@ -83,7 +83,7 @@ public static class PpOcrV6Service
 
     private static OcrPage Empty() => new("", Array.Empty<OcrWord>(), OcrLanguages.DisplayUi().Name);
 
-    /// <summary>Görüntüyü algılama boyutuna ölçekleyip det modelini çalıştırır ve metin kutularını çıkarır.</summary>
+    /// <summary>Scales the image to the detection size, runs the det model and extracts the text boxes.</summary>
     private static List<SKRect> Detect(SKBitmap src)
     {
         var (w, h) = DetSize(src.Width, src.Height);
@@ -150,7 +150,7 @@ public static class PpOcrV6Service
         }
     }
 
-    /// <summary>PaddleOCR <c>db_postprocess.boxes_from_bitmap</c> karşılığı: eşiklenmiş haritada bağlı bileşenleri bulur ve ortalama skora göre eler.</summary>
+    /// <summary>The counterpart of PaddleOCR's <c>db_postprocess.boxes_from_bitmap</c>: finds the connected components in the thresholded map and drops them by mean score.</summary>
     private static List<SKRect> BoxesFromMap(Tensor<float> map, int srcW, int srcH)
     {
         int height, width;
@@ -225,7 +225,7 @@ public static class PpOcrV6Service
         return boxes;
     }
 
-    /// <summary>Bileşeni, yeterli piksel içeren ardışık satır şeritlerine böler ve her şerit için ayrı kutu ekler.</summary>
+    /// <summary>Splits a component into consecutive row bands that hold enough pixels and adds one box per band.</summary>
     private static void AddRowBoxes(List<SKRect> boxes, int[] rowCount, int[] rowMin, int[] rowMax, int minY, int maxY, int span, float scaleX, float scaleY, int srcW, int srcH)
     {
         // A row counts as part of a strip only if it holds at least 1/20 of the component width
@@ -241,7 +241,7 @@ public static class PpOcrV6Service
         if (first >= 0) AddTightBox(boxes, rowCount, rowMin, rowMax, first, maxY, scaleX, scaleY, srcW, srcH);
     }
 
-    /// <summary>Şeridin gerçek piksel sınırlarına sıkı bir kutu çıkarır; çok küçük kutuları eler.</summary>
+    /// <summary>Fits a tight box to the band's actual pixel bounds; drops boxes that are too small.</summary>
     private static void AddTightBox(List<SKRect> boxes, int[] rowCount, int[] rowMin, int[] rowMax, int y0, int y1, float scaleX, float scaleY, int srcW, int srcH)
     {
         int minX = rowMin[y0], maxX = rowMax[y0], pixels = 0;
@@ -270,7 +270,7 @@ public static class PpOcrV6Service
         queue.Enqueue(idx);
     }
 
-    /// <summary>Kelimeleri dikey merkezlerine göre satırlara toplar ve her satırı soldan sağa sıralar.</summary>
+    /// <summary>Groups the words into lines by their vertical centres and sorts each line from left to right.</summary>
     private static List<List<OcrWord>> GroupLines(List<OcrWord> words)
     {
         var sorted = words.OrderBy(w => w.Y + w.Height / 2.0).ToList();
@@ -467,7 +467,7 @@ public static class PpOcrV6Service
         return dst;
     }
 
-    /// <summary>Görüntüyü saat yönünün tersine 90° döndürür; dikey kırpıntılar için kullanılır.</summary>
+    /// <summary>Rotates the image 90° counter-clockwise; used for vertical crops.</summary>
     private static SKBitmap RotateCcw(SKBitmap src)
     {
         var dst = new SKBitmap(src.Height, src.Width, SKColorType.Rgba8888, SKAlphaType.Opaque);

@@ -20,7 +20,7 @@ public static class ScreenOcr
                 if (recognized is not null)
                     return new OcrRecognition(recognized, OcrEngineChoice.PpOcrV6);
             }
-            catch { /* Model veya çalışma zamanı hatasında Windows OCR'a geri dönülür. */ }
+            catch { /* A model or runtime error falls back to Windows OCR. */ }
         }
         var win = await WindowsOcrService.RecognizeAsync(bmp);
         return new OcrRecognition(win, OcrEngineChoice.Windows);

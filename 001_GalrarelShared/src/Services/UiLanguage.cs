@@ -1,7 +1,7 @@
 namespace Galrarel.Shared.Services;
 
 /// <summary>
-/// Galrarel UI の表示言語。
+/// The display language of the Galrarel UI.
 /// </summary>
 public enum UiLanguage
 {
