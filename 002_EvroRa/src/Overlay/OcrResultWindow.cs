@@ -695,7 +695,7 @@ public static class OcrResultWindow
         // scripts get one glyph per non-blank scalar, sliced evenly across the line's box.
         public static TextModel Build(OcrPage result, double sx, double sy)
         {
-            bool spaceJoin = !OcrText.IsSpaceJoiningLanguage(result.LanguageTag);
+            bool sliceScalars = !OcrText.IsSpaceJoiningLanguage(result.LanguageTag);
             List<OcrWord> ordered = result.Words
                 .Where(w => !string.IsNullOrEmpty(w.Text))
                 .OrderBy(w => w.Y + w.Height * 0.5)
@@ -741,7 +741,7 @@ public static class OcrResultWindow
                 // This branch runs when OcrText reports the tag as space-joining: each OCR word
                 // stays one glyph with its own scaled rect. The run-slicing path below is used for
                 // every other language.
-                if (!spaceJoin)
+                if (!sliceScalars)
                 {
                     starts.Add(glyphs.Count);
                     foreach (OcrWord w in row)
