@@ -493,9 +493,9 @@ public static class OcrResultWindow
 
             // Sticky-row caret math: preferLineOf keeps a slightly off-baseline drag on the
             // same line; distant rows still snap to their own line via CaretAt.
-            int no = _text.CaretAt(p, _anchor);
-            if (no < 0) return;
-            _focus = no;
+            int caret = _text.CaretAt(p, _anchor);
+            if (caret < 0) return;
+            _focus = caret;
             Paint();
         }
 
