@@ -230,8 +230,8 @@ public sealed class CaptureSession
                 // Remembers the bottom centre of the bar in screen pixels so the completion notice
                 // can appear where the bar was. Failures are ignored because the notice then falls
                 // back to the bar's home position.
-                var top = bar.PointToScreen(new Point(bar.ActualWidth / 2, bar.ActualHeight));
-                _barNoticeAt = ((int)top.X, (int)top.Y);
+                var bottom = bar.PointToScreen(new Point(bar.ActualWidth / 2, bar.ActualHeight));
+                _barNoticeAt = ((int)bottom.X, (int)bottom.Y);
             }
             catch { }
 
