@@ -576,8 +576,8 @@ public sealed class CaptureSession
             {
                 // The editor-only path writes a temporary PNG. EditorLauncher is told the source
                 // is temporary because no file was asked for.
-                var quietFolder = Path.Combine(Path.GetTempPath(), "Galrarel");
-                filePath = ScreenCapture.SaveTempPng(bmp, quietFolder);
+                var tempFolder = Path.Combine(Path.GetTempPath(), "Galrarel");
+                filePath = ScreenCapture.SaveTempPng(bmp, tempFolder);
             }
         }
 
