@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using EvroRa.Services;
 using Galrarel.Shared.Services;
-using VKeys = System.Windows.Input.Key;
 
 namespace EvroRa.Controls;
 
@@ -95,10 +94,10 @@ public sealed class HotkeyBox : TextBox
         e.Handled = true;
 
         // With Alt held, WPF reports Key.System and puts the real key in SystemKey.
-        var key = e.Key == VKeys.System ? e.SystemKey : e.Key;
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
 
         // A lone Backspace or Delete clears the shortcut (it is disabled then).
-        if (key is VKeys.Back or VKeys.Delete && Keyboard.Modifiers == ModifierKeys.None)
+        if (key is Key.Back or Key.Delete && Keyboard.Modifiers == ModifierKeys.None)
         {
             Gesture = "";
             RefreshText();
@@ -106,9 +105,9 @@ public sealed class HotkeyBox : TextBox
         }
 
         // Modifier keys alone are not a combination yet — keep waiting.
-        if (key is VKeys.LeftShift or VKeys.RightShift or VKeys.LeftCtrl or VKeys.RightCtrl
-            or VKeys.LeftAlt or VKeys.RightAlt or VKeys.LWin or VKeys.RWin
-            or VKeys.Clear or VKeys.ImeProcessed)
+        if (key is Key.LeftShift or Key.RightShift or Key.LeftCtrl or Key.RightCtrl
+            or Key.LeftAlt or Key.RightAlt or Key.LWin or Key.RWin
+            or Key.Clear or Key.ImeProcessed)
             return;
 
         // Bits follow the RegisterHotKey flags, e.g. Ctrl+Shift gives 0x2 | 0x4 = 0x6.
