@@ -690,9 +690,9 @@ public static class ScrollCapture
             }
         }
         if (foreignUi >= 80) return false;
-        // The frames count as the same when fewer than 3% of the sampled ink flags differ (the
-        // product with MaxFrames equals 100). Example: 10,000 samples allow up to 299 differences.
-        return n > 0 && diff * MaxFrames < n * 3;
+        // The frames count as the same when fewer than 3% of the sampled ink flags differ.
+        // Example: 10,000 samples allow up to 299 differences.
+        return n > 0 && diff * 100 < n * 3;
     }
 
     private static byte[] Ink(SKBitmap bmp)
