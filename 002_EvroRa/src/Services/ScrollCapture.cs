@@ -545,7 +545,7 @@ public static class ScrollCapture
         // A shift is only tried if at least 48 rows still overlap, which is the same minimum that
         // InkMad enforces.
         int maxAdv = h - 48;
-        if (maxAdv < 8) return false;
+        if (maxAdv < MinAdvancePx) return false;
 
         byte[] ga = Gray(prev), gb = Gray(cur);
         byte[] inkA = InkFromGray(ga), inkB = InkFromGray(gb);
@@ -556,7 +556,7 @@ public static class ScrollCapture
         double secondMad = double.MaxValue;
 
         // Coarse scan 2px stride (stable + faster); refine ±3px around winner.
-        for (int dy = 8; dy <= maxAdv; dy += 2)
+        for (int dy = MinAdvancePx; dy <= maxAdv; dy += 2)
         {
             if (!InkMad(ga, gb, inkA, inkB, w, h, dy, marginX, usable, out double mad)) continue;
             // Scores within 0.5 count as a tie, and the smaller shift wins. The runner-up is only
@@ -580,7 +580,7 @@ public static class ScrollCapture
         }
         if (best < 0) return false;
 
-        int fineLo = Math.Max(8, best - 3);
+        int fineLo = Math.Max(MinAdvancePx, best - 3);
         int fineHi = Math.Min(maxAdv, best + 3);
         for (int dy = fineLo; dy <= fineHi; dy++)
         {
@@ -620,7 +620,7 @@ public static class ScrollCapture
         foreach (int s in shifts)
         {
             int alt = bestDy + s;
-            if (alt < 8 || alt > maxAdv) continue;
+            if (alt < MinAdvancePx || alt > maxAdv) continue;
             if (!InkMad(ga, gb, inkA, inkB, w, h, alt, marginX, usable, out double mad)) continue;
             if (!any || mad < shoulder)
             {
