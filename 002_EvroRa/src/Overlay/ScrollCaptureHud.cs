@@ -230,8 +230,7 @@ internal sealed class ScrollCaptureHud : Window
         content.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
         bd.AppendChild(content);
 
-        ControlTemplate template = new(typeof(Button)) { VisualTree = bd };
-        return template;
+        return new ControlTemplate(typeof(Button)) { VisualTree = bd };
     }
 
     /// <summary>

@@ -697,8 +697,7 @@ public static class ScrollCapture
 
     private static byte[] Ink(SKBitmap bmp)
     {
-        var g = Gray(bmp);
-        return InkFromGray(g);
+        return InkFromGray(Gray(bmp));
     }
 
     /// <summary>

@@ -162,8 +162,7 @@ internal static class UiScroll
             {
                 try
                 {
-                    ScrollPattern.ScrollPatternInformation info = _pattern.Current;
-                    return info.VerticalScrollPercent;
+                    return _pattern.Current.VerticalScrollPercent;
                 }
                 catch
                 {
