@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using EvroRa.Services;
-using GalrarelText = Galrarel.Shared.Services.Loc;
+using Galrarel.Shared.Services;
 
 namespace EvroRa.Overlay;
 
@@ -26,7 +26,7 @@ internal sealed class ScrollCaptureHud : Window
     {
         _onFinish = onFinish;
         _onCancel = onCancel;
-        Title = GalrarelText.T("scroll.hud.title");
+        Title = Loc.T("scroll.hud.title");
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
         Background = Brushes.Transparent;
@@ -41,12 +41,12 @@ internal sealed class ScrollCaptureHud : Window
 
         // Each button runs its callback before closing the panel, so the callback still sees the
         // panel open.
-        Button finish = MakeButton(GalrarelText.T("scroll.hud.finish"), primary: true, () =>
+        Button finish = MakeButton(Loc.T("scroll.hud.finish"), primary: true, () =>
         {
             _onFinish();
             Close();
         });
-        Button cancel = MakeButton(GalrarelText.T("scroll.hud.cancel"), primary: false, () =>
+        Button cancel = MakeButton(Loc.T("scroll.hud.cancel"), primary: false, () =>
         {
             _onCancel();
             Close();
@@ -65,7 +65,7 @@ internal sealed class ScrollCaptureHud : Window
 
         _lead = new TextBlock
         {
-            Text = GalrarelText.T("scroll.hud.lead"),
+            Text = Loc.T("scroll.hud.lead"),
             FontSize = 12,
             FontWeight = FontWeights.Bold,
             Foreground = OverlayChrome.Brush(OverlayChrome.Fg),
@@ -76,7 +76,7 @@ internal sealed class ScrollCaptureHud : Window
         };
         _hint = new TextBlock
         {
-            Text = GalrarelText.T("scroll.hud.hint"),
+            Text = Loc.T("scroll.hud.hint"),
             FontSize = 11,
             Foreground = OverlayChrome.Brush(OverlayChrome.Fg),
             TextWrapping = TextWrapping.Wrap,
@@ -91,7 +91,7 @@ internal sealed class ScrollCaptureHud : Window
         // Starts collapsed; ShowComposing swaps it in for the lead, hint and buttons.
         _status = new TextBlock
         {
-            Text = GalrarelText.T("scroll.hud.working"),
+            Text = Loc.T("scroll.hud.working"),
             FontSize = 13,
             FontWeight = FontWeights.SemiBold,
             Foreground = OverlayChrome.Brush(OverlayChrome.Fg),
@@ -158,7 +158,7 @@ internal sealed class ScrollCaptureHud : Window
             return;
         // The text is set again here, so the working message is current even though the
         // constructor already set it.
-        _status.Text = GalrarelText.T("scroll.hud.working");
+        _status.Text = Loc.T("scroll.hud.working");
         _lead.Visibility = Visibility.Collapsed;
         _hint.Visibility = Visibility.Collapsed;
         _buttons.Visibility = Visibility.Collapsed;
