@@ -9,7 +9,7 @@ using Loc = Galrarel.Shared.Services.Loc;
 
 namespace EvroRa.Dialogs;
 
-/// <summary>환경 설정 창.</summary>
+/// <summary>The settings window.</summary>
 public partial class SettingsWindow : Window
 {
     public SettingsWindow()
@@ -40,7 +40,7 @@ public partial class SettingsWindow : Window
         FolderBox.Text = string.IsNullOrWhiteSpace(s.SaveFolder) ? s.ResolveSaveFolder() : s.SaveFolder;
         StartupCheck.IsChecked = s.StayResident;
 
-        // --- 언어 ---
+        // --- Language ---
         LanguageBox.Items.Add(new ComboBoxItem { Content = Loc.T("settings.language.system"), Tag = "" });
         LanguageBox.Items.Add(new ComboBoxItem { Content = Loc.T("lang.en"), Tag = "en" });
         LanguageBox.Items.Add(new ComboBoxItem { Content = Loc.T("lang.ja"), Tag = "ja" });
@@ -53,20 +53,20 @@ public partial class SettingsWindow : Window
         LanguageBox.Items.Add(new ComboBoxItem { Content = Loc.T("lang.es"), Tag = "es" });
         SelectByTag(LanguageBox, s.Language);
 
-        // --- 테마 ---
+        // --- Theme ---
         ThemeBox.Items.Add(new ComboBoxItem { Content = Loc.T("settings.theme.system"), Tag = (int)CaptureTheme.System });
         ThemeBox.Items.Add(new ComboBoxItem { Content = Loc.T("settings.theme.light"), Tag = (int)CaptureTheme.Light });
         ThemeBox.Items.Add(new ComboBoxItem { Content = Loc.T("settings.theme.dark"), Tag = (int)CaptureTheme.Dark });
         ThemeBox.SelectedIndex = (int)s.Theme;
 
-        // --- 전체 화면 대상 ---
+        // --- Fullscreen target ---
         FullscreenTargetBox.Items.Add(new ComboBoxItem { Content = Loc.T("settings.fullscreen.cursor"), Tag = (int)FullscreenTarget.CursorMonitor });
         FullscreenTargetBox.Items.Add(new ComboBoxItem { Content = Loc.T("settings.fullscreen.all"), Tag = (int)FullscreenTarget.AllMonitors });
         FullscreenTargetBox.Items.Add(new ComboBoxItem { Content = Loc.T("settings.fullscreen.specific"), Tag = (int)FullscreenTarget.SpecificMonitor });
         FullscreenTargetBox.SelectedIndex = (int)s.FullscreenTarget;
         FullscreenTargetBox.SelectionChanged += (_, _) => UpdateMonitorBoxEnabled();
 
-        // --- 모니터별 옵션 ---
+        // --- Per-monitor options ---
         var monitors = System.Windows.Forms.Screen.AllScreens;
         for (int mi = 0; mi < monitors.Length; mi++)
         {
@@ -84,7 +84,7 @@ public partial class SettingsWindow : Window
         FullscreenMonitorBox.SelectedIndex = Math.Clamp(s.FullscreenMonitorIndex, 0, FullscreenMonitorBox.Items.Count - 1);
         UpdateMonitorBoxEnabled();
 
-        // --- 포맷 / 품질 ---
+        // --- Format / quality ---
         foreach (ComboBoxItem it in FormatBox.Items)
         {
             if (it.Tag as string == s.SaveExtension) { FormatBox.SelectedItem = it; break; }
@@ -139,7 +139,7 @@ public partial class SettingsWindow : Window
         FullscreenMonitorBox.Opacity = specific ? 1 : 0.45;
     }
 
-    /// <summary>UI 문구를 현재 언어로 맞춘다.</summary>
+    /// <summary>Sets the UI text to the current language.</summary>
     void ApplyLoc()
     {
         Title = Loc.T("settings.title");
@@ -175,15 +175,15 @@ public partial class SettingsWindow : Window
         CancelButton.Content = Loc.T("settings.cancel");
     }
 
-    /// <summary>Tesseract 설치 여부에 따라 OCR 엔진 선택지를 구성한다.</summary>
+    /// <summary>Builds the OCR engine choices from whether Tesseract is installed.</summary>
     void ApplyOcrEngine(OcrEngineChoice saved)
     {
         var install = TesseractInstall.Probe();
 
-        // Windows 엔진은 항상 선택 가능.
+        // The Windows engine can always be chosen.
         OcrEngineWindows.Content = EngineLabel(Loc.T("settings.ocr.windows"));
 
-        // Tesseract는 설치 + 언어팩이 모두 있어야 사용 가능.
+        // Tesseract can be used only with both the install and the language pack.
         OcrEngineTesseract.IsEnabled = install.Ready;
         OcrEngineTesseract.Content = EngineLabel(install.Availability switch
         {
@@ -196,7 +196,7 @@ public partial class SettingsWindow : Window
         OcrEngineTesseract.IsChecked = useTesseract;
         OcrEngineWindows.IsChecked = !useTesseract;
 
-        // 설치 안내는 Tesseract를 쓸 수 없을 때만 표시.
+        // The install hint shows only when Tesseract cannot be used.
         OcrEngineNote.Visibility = install.Ready ? Visibility.Collapsed : Visibility.Visible;
     }
 
@@ -206,7 +206,7 @@ public partial class SettingsWindow : Window
         TextWrapping = TextWrapping.Wrap,
     };
 
-    /// <summary>태그가 일치하는 항목을 선택한다(없으면 첫 항목).</summary>
+    /// <summary>Selects the item whose tag matches (the first item when none does).</summary>
     static void SelectByTag(ComboBox box, string tag)
     {
         tag ??= "";
@@ -238,7 +238,7 @@ public partial class SettingsWindow : Window
     {
         var s = App.Settings;
 
-        // --- 단축키 ---
+        // --- Hotkeys ---
         s.CaptureBarHotkey = BarHotkeyBox.Gesture.Trim();
         s.RegionHotkey = RegionHotkeyBox.Gesture.Trim();
         s.FreeformHotkey = FreeformHotkeyBox.Gesture.Trim();
@@ -257,7 +257,7 @@ public partial class SettingsWindow : Window
         s.OcrAutoCopy = OcrAutoCopyCheck.IsChecked == true;
         s.OcrRemoveLineBreaks = OcrStripBreaksCheck.IsChecked == true;
 
-        // --- 저장 ---
+        // --- Save ---
         s.SaveFolder = FolderBox.Text.Trim();
         s.StayResident = StartupCheck.IsChecked == true;
         if (FormatBox.SelectedItem is ComboBoxItem fmtItem
@@ -266,19 +266,19 @@ public partial class SettingsWindow : Window
         s.WebpQuality = (int)WebpSlider.Value;
         s.AvifQuality = (int)AvifSlider.Value;
 
-        // --- 언어 / 테마 ---
+        // --- Language / theme ---
         if (LanguageBox.SelectedItem is ComboBoxItem langItem
             && langItem.Tag is string lang) s.Language = lang;
         if (ThemeBox.SelectedItem is ComboBoxItem themeItem
             && themeItem.Tag is int theme) s.Theme = (CaptureTheme)theme;
 
-        // --- 전체 화면 ---
+        // --- Fullscreen ---
         if (FullscreenTargetBox.SelectedItem is ComboBoxItem targetItem
             && targetItem.Tag is int tgt) s.FullscreenTarget = (FullscreenTarget)tgt;
         if (FullscreenMonitorBox.SelectedItem is ComboBoxItem monItem
             && monItem.Tag is int mon) s.FullscreenMonitorIndex = mon;
 
-        // 출력을 비우면 다시 켠다(클립보드 기본값).
+        // With every output off, the clipboard (the default) is turned back on.
         if (!s.OutputClipboard && !s.OutputFile && !s.OutputEditor) s.OutputClipboard = true;
 
         s.Save();

@@ -4,7 +4,7 @@ using Galrarel.Shared;
 namespace EvroRa.Services;
 
 /// <summary>
-/// El catálogo de strings de EvroRa en los 9 idiomas de soporte.
+/// EvroRa's string catalog in the 9 supported languages.
 /// </summary>
 public static class CaptureLoc
 {
@@ -39,7 +39,7 @@ public static class CaptureLoc
         ["msg.btn.no"] = new[] { "No", "いいえ", "아니요", "否", "否", "Non", "Nein", "No", "No" },
         ["msg.btn.cancel"] = new[] { "Cancel", "キャンセル", "취소", "取消", "取消", "Annuler", "Abbrechen", "Annulla", "Cancelar" },
 
-        // Tray (トレーメニュー)
+        // Tray (the tray menu)
         ["tray.region"] = new[] { "Rectangle", "四角形", "사각형", "矩形", "矩形", "Rectangle", "Rechteck", "Rettangolo", "Rectángulo" },
         ["tray.freeform"] = new[] { "Freeform", "フリーフォーム", "자유형", "自由形状", "自由形狀", "Forme libre", "Freiform", "Forma libera", "Forma libre" },
         ["tray.window"] = new[] { "Window", "ウィンドウ", "창", "窗口", "視窗", "Fenêtre", "Fenster", "Finestra", "Ventana" },
