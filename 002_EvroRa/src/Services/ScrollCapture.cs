@@ -236,7 +236,7 @@ public static class ScrollCapture
                                 // Up to four reverse notches are tried, because one reverse notch
                                 // may not fully undo an overshoot. Like finishing's settle, these
                                 // waits ignore finishRequested, so each notch settles before its shot.
-                                for (int back_try = 0; back_try < 4 && !held; back_try++)
+                                for (int backTry = 0; backTry < 4 && !held; backTry++)
                                 {
                                     WheelAt(cx, cy, -wheel);
                                     if (!await Delay(SettleMs, null, cancel)
