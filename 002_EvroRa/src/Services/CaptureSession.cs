@@ -230,8 +230,8 @@ public sealed class CaptureSession
                 // Remembers the bottom centre of the bar in screen pixels so the completion notice
                 // can appear where the bar was. Failures are ignored because the notice then falls
                 // back to the bar's home position.
-                var top = bar.PointToScreen(new Point(bar.ActualWidth / 2, bar.ActualHeight));
-                _barNoticeAt = ((int)top.X, (int)top.Y);
+                var bottom = bar.PointToScreen(new Point(bar.ActualWidth / 2, bar.ActualHeight));
+                _barNoticeAt = ((int)bottom.X, (int)bottom.Y);
             }
             catch { }
 
@@ -576,8 +576,8 @@ public sealed class CaptureSession
             {
                 // The editor-only path writes a temporary PNG. EditorLauncher is told the source
                 // is temporary because no file was asked for.
-                var quietFolder = Path.Combine(Path.GetTempPath(), "Galrarel");
-                filePath = ScreenCapture.SaveTempPng(bmp, quietFolder);
+                var tempFolder = Path.Combine(Path.GetTempPath(), "Galrarel");
+                filePath = ScreenCapture.SaveTempPng(bmp, tempFolder);
             }
         }
 
