@@ -504,7 +504,7 @@ public static class AnnotationRenderer
         if (b.Width < 1 || b.Height < 1) return;
 
         // A fill alpha of 0 means "use the default strength" of 200, not "invisible".
-        byte alpha = o.Fill.Alpha == 0 ? (byte)200 : o.Fill.Alpha;
+        byte alpha = o.Fill.Alpha == 0 ? Annotation.HighlightAlpha : o.Fill.Alpha;
         // Near-white ink (all channels at least 250) skips saturation and the dark-paper mixing,
         // so it can lighten toward white.
         bool whiteInk = o.Fill.Red >= 250 && o.Fill.Green >= 250 && o.Fill.Blue >= 250;
