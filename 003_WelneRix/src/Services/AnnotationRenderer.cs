@@ -677,7 +677,7 @@ public static class AnnotationRenderer
         float baseHeadLen = shaftDia * ArrowHeadLengths;
         // The head may take at most 42% of the mark's length, but never less than 6. For example,
         // a length of 50 allows 21.
-        float maxHead = Math.Max(6f, len * 0.42f);
+        float maxHead = Math.Max(6f, len * ArrowHeadCap);
         if (baseHeadLen > maxHead && baseHeadLen > 1f)
         {
             // Shaft and head shrink by the same factor, keeping the proportions. With the numbers
@@ -723,7 +723,7 @@ public static class AnnotationRenderer
         // tapered geometry proportional to width (not the smaller uniform arrow head)
         float headLen = Math.Max(9f, width * ArrowHeadLengths);
         float headHalf = headLen * TaperHeadAspect;
-        float maxHead = L * 0.42f;
+        float maxHead = L * TaperHeadCap;
         // headHalf is 1.96 × headLen. Capping it at 42% of the length scales headLen by the same
         // ratio, so the head keeps its aspect.
         if (headHalf > maxHead) { headLen *= maxHead / headHalf; headHalf = maxHead; }
