@@ -867,9 +867,9 @@ public static class AnnotationRenderer
         // example, width 8 gives a blur of 10 and a shift of 2.72 for the first layer, and a blur
         // of 5.5 and a shift of 0.96 for the second.
         DrawShadowLayer(canvas, width, style, strokeWidth, draw,
-            blurScale: 1.25f, blurMin: 5f, blurMax: 14f, shiftScale: 0.34f, shiftMin: TaperCurve, shiftMax: 4.2f, alpha: 52);
+            blurScale: 1.25f, blurMin: 5f, blurMax: 14f, shiftScale: 0.34f, shiftMin: 1.4f, shiftMax: 4.2f, alpha: 52);
         DrawShadowLayer(canvas, width, style, strokeWidth, draw,
-            blurScale: 0.7f, blurMin: ArrowHeadLengths, blurMax: 5.5f, shiftScale: 0.12f, shiftMin: 0.5f, shiftMax: TaperCurve, alpha: 32);
+            blurScale: 0.7f, blurMin: 2.2f, blurMax: 5.5f, shiftScale: 0.12f, shiftMin: 0.5f, shiftMax: 1.4f, alpha: 32);
     }
 
     private static void DrawShadowLayer(SKCanvas canvas, float width, SKPaintStyle style, float strokeWidth,
