@@ -1000,7 +1000,7 @@ public static class AnnotationRenderer
         // with scale 1 gives 40 × 0.16 = 6.4, inside the range 3..14.
         double maxOutline = Math.Max(2.0, font * 0.35);
         double outline = o.ShowTextOutline
-            ? Math.Clamp(font * 0.16 * Math.Max(0.55, (double)o.OutlineScale), Math.Min(3.0, maxOutline), maxOutline)
+            ? Math.Clamp(font * 0.16 * Math.Max(0.55, o.OutlineScale), Math.Min(3.0, maxOutline), maxOutline)
             : 0.0;
         // framed text (box/callout) uses a smaller horizontal text pad than plain text.
         float textPad = o.TextShape == TextShape.Plain ? inset
