@@ -41,8 +41,8 @@ public sealed class PdfSource : IDisposable
             // Cap the long edge at 4096 px.
             double longEdge = Math.Max(page.Size.Width, page.Size.Height) * scale;
             // For example, a 6000 by 3000 page scales by 4096/6000 to 4096 by 2048.
-            if (longEdge > 4096)
-                scale *= 4096 / longEdge;
+            if (longEdge > PdfRaster.MaxEdge)
+                scale *= PdfRaster.MaxEdge / longEdge;
             // Each side is at least one pixel, so a degenerate page size still yields a valid
             // bitmap.
             uint width = (uint)Math.Max(1, Math.Round(page.Size.Width * scale));
