@@ -268,7 +268,7 @@ public static class ProjectPng
     // null = 壊れ/上限超（呼び出し側が文書全体を捨てる）
     private static Annotation? FromDto(ObjDto o)
     {
-        if (o.Kind == 7) return null;
+        if (o.Kind == (int)AnnoKind.Pixelate) return null;
         if (!Enum.IsDefined(typeof(AnnoKind), o.Kind)) return null; // 不明種別は捨てる
         SKBitmap? emb = null;
         if (!string.IsNullOrEmpty(o.Bitmap))
