@@ -48,7 +48,7 @@ public partial class MarginDialog : Window
         // Transparent goes first so a colour with alpha 0 never gets the "last colour" entry,
         // whatever its RGB.
         if (initialFill.Alpha == 0) selectIndex = FillBox.Items.Count - 1;
-        else if (!Array.Exists(AppPalette.Entries, e => AppPalette.SameRgb(e.Item2, initialFill)) && initialFill.Alpha > 0)
+        else if (!Array.Exists(AppPalette.Entries, e => AppPalette.SameRgb(e.Color, initialFill)) && initialFill.Alpha > 0)
         {
             // Keeps a custom colour that is not in the palette selectable, with its alpha, and
             // preselected.
