@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using Galrarel.Shared.Services;
 using WelneRix.Services;
 using Key = System.Windows.Input.Key;
-using MouseEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using Panel = System.Windows.Controls.Panel;
 using SelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 using SkiaSharp;
@@ -198,7 +197,7 @@ public partial class PdfPagesDialog : Window
         DialogResult = true;
     }
 
-    private void Pages_MouseDoubleClick(object sender, MouseEventArgs e)
+    private void Pages_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (Pages.SelectedIndex >= 0)
             DialogResult = true;
