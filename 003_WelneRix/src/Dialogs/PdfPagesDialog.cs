@@ -111,8 +111,6 @@ public partial class PdfPagesDialog : Window
     {
         if (_closed) return;
         int count = _cells.Length;
-        // firstQueued is only written here, and nothing reads it.
-        int firstQueued = Math.Max(0, Pages.SelectedIndex);
         for (int i = 0; i < count; i++)
         {
             // With virtualisation this is non-null only for realised items, meaning the rows on
@@ -121,7 +119,6 @@ public partial class PdfPagesDialog : Window
             if (Pages.ItemContainerGenerator.ContainerFromIndex(i) is not null)
             {
                 Want(i);
-                firstQueued = Math.Min(firstQueued, i);
             }
         }
         // Whenever there is at least one page, page 0 is always queued.
