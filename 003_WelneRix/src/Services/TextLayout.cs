@@ -86,7 +86,6 @@ public static class TextLayout
         // A CR is treated as a line break, so CRLF yields an empty segment that is measured as a
         // space.
         string t = string.IsNullOrEmpty(o.Text) ? " " : o.Text!.Replace('\r', '\n');
-        string plain = t;
 
         if (t.IndexOf('\n') >= 0)
         {
@@ -99,7 +98,7 @@ public static class TextLayout
             return maxW;
         }
 
-        return MeasurePlainLineWidth(o, plain);
+        return MeasurePlainLineWidth(o, t);
     }
 
     private static float MeasurePlainLineWidth(Annotation o, string line)
@@ -160,7 +159,6 @@ public static class TextLayout
     {
         float glyphArea = glyphH + pad * 2f;
         float outlineHalf = outline * 0.5f + shadow;
-        _ = o.TextShape;
         // The floor of 1.15 × font size plus padding keeps the height steady for short glyphs. At
         // fs 28 and pad 10 that is 52.2.
         return Math.Max(fontSize * 1.15f + pad * 2f, glyphArea + outlineHalf);
