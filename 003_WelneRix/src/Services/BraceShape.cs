@@ -168,21 +168,21 @@ public static class BraceShape
       }
       var up = span * 0.5f;
 
-      var kappaPart = System.Math.Min(hookLen * 0.38f, span * 0.18f);
-      var kappa2Part = System.Math.Min(hookLen * 0.26f, span * 0.15f);
-      var stemBase = kappaPart + kappa2Part;
+      var hookDepth = System.Math.Min(hookLen * 0.38f, span * 0.18f);
+      var neckDepth = System.Math.Min(hookLen * 0.26f, span * 0.15f);
+      var stemBase = hookDepth + neckDepth;
       // Gancho e haste juntos não passam de 74% da distância até o bico.
       if(stemBase > hookLen * 0.74f && stemBase > 0.01f)
       {
          var scale = hookLen * 0.74f / stemBase;
-         kappaPart *= scale;
-         kappa2Part *= scale;
+         hookDepth *= scale;
+         neckDepth *= scale;
       }
-      // The hook corner takes 68% of kappaPart as its radius, and the rest stays as the straight
+      // The hook corner takes 68% of hookDepth as its radius, and the rest stays as the straight
       // flat segment before the curve.
-      var radius = kappaPart * 0.68f;
-      var flat = kappaPart - radius;
-      var bodyRadius = System.Math.Min(System.Math.Max(kappa2Part * 1.15f, kappaPart * 0.9f), up * 0.42f);
+      var radius = hookDepth * 0.68f;
+      var flat = hookDepth - radius;
+      var bodyRadius = System.Math.Min(System.Math.Max(neckDepth * 1.15f, hookDepth * 0.9f), up * 0.42f);
       // Curva do gancho e curva do meio têm de caber na metade da extensão.
       if(radius + bodyRadius > up * 0.9f && radius + bodyRadius > 0.01f)
       {
@@ -199,7 +199,7 @@ public static class BraceShape
          radius = System.Math.Min(1.2f, up * 0.3f);
 
       var shoulderCross = hook + hookSign * (flat + radius);
-      var neckCross = shoulderCross + hookSign * kappa2Part;
+      var neckCross = shoulderCross + hookSign * neckDepth;
       var tipLine = hook + hookSign * hookLen;
       var flatCross = hook + hookSign * flat;
       var shoulder0Along = along0 + sign * radius;
@@ -216,10 +216,10 @@ public static class BraceShape
          Shoulder0 = P(shoulder0Along, shoulderCross),
          Curve0 = P(curve0Along, shoulderCross),
          UpC1 = P(curve0Along + sign * bodyRadius * 0.55f, shoulderCross),
-         UpC2 = P(mid - sign * bodyRadius * 0.28f, neckCross - hookSign * kappa2Part * 0.7f),
+         UpC2 = P(mid - sign * bodyRadius * 0.28f, neckCross - hookSign * neckDepth * 0.7f),
          Neck = P(mid, neckCross),
          Tip = P(mid, tipLine),
-         DownC1 = P(mid + sign * bodyRadius * 0.28f, neckCross - hookSign * kappa2Part * 0.7f),
+         DownC1 = P(mid + sign * bodyRadius * 0.28f, neckCross - hookSign * neckDepth * 0.7f),
          DownC2 = P(curve1Along - sign * bodyRadius * 0.55f, shoulderCross),
          Curve1 = P(curve1Along, shoulderCross),
          Shoulder1 = P(shoulder1Along, shoulderCross),
