@@ -175,11 +175,11 @@ public sealed class Annotation
         CalloutTip = map(CalloutTip);
         // Only two opposite corners are mapped, so under rotation the box is rebuilt from them and
         // stays axis-aligned.
-        var corners = map(new SKPoint(Bounds.Left, Bounds.Top));
+        var corner = map(new SKPoint(Bounds.Left, Bounds.Top));
         var farCorner = map(new SKPoint(Bounds.Right, Bounds.Bottom));
         Bounds = SKRect.Create(
-            MathF.Min(corners.X, farCorner.X), MathF.Min(corners.Y, farCorner.Y),
-            MathF.Abs(farCorner.X - corners.X), MathF.Abs(farCorner.Y - corners.Y));
+            MathF.Min(corner.X, farCorner.X), MathF.Min(corner.Y, farCorner.Y),
+            MathF.Abs(farCorner.X - corner.X), MathF.Abs(farCorner.Y - corner.Y));
     }
 }
 
