@@ -53,6 +53,6 @@ public static class Typefaces
         }
 
         // Final fallback: any installed font that has this character.
-        return SKFontManager.Default.MatchCharacter("あ".ElementAtOrDefault(0));
+        return SKFontManager.Default.MatchCharacter('あ');
     }
 }
