@@ -5,7 +5,7 @@ using System.Windows.Shapes;
 
 namespace WelneRix.Controls;
 
-/// <summary>Gomme : contour + 4 pixels au centre (représente le clear area).</summary>
+/// <summary>Eraser: an outline + 4 pixels in the centre (stands for the clear area).</summary>
 public sealed class ClearRegionIconButton : ToolIconButtonBase
 {
     private readonly Rectangle _frame;

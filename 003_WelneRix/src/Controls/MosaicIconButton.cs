@@ -6,7 +6,7 @@ using System.Windows.Shapes;
 
 namespace WelneRix.Controls;
 
-/// <summary>Дискретный мозаичный пиксель, символизирует tool в виде блоков.</summary>
+/// <summary>A discrete mosaic pixel: shows the tool as blocks.</summary>
 public sealed class MosaicIconButton : ToolIconButtonBase
 {
     private readonly Canvas _canvas;

@@ -3,9 +3,9 @@ using SkiaSharp;
 namespace WelneRix.Services;
 
 /// <summary>
-/// Geometria do abraço {} que liga duas entradas. O modelo é puramente
-/// geométrico: forma construída, caixa envolvente, desenho das curvas e
-/// distância para hit-test.
+/// Geometry of the brace {} that links two entries. The model is purely
+/// geometric: the built shape, the bounding box, drawing the curves and
+/// the distance for hit-testing.
 /// </summary>
 public static class BraceShape
 {
@@ -16,13 +16,13 @@ public static class BraceShape
    private const float Kappa = 0.5522848f;
 
    /// <summary>
-   /// true quando a ligação é vertical, isto é, as entradas estão empilhadas.
-   /// Empate (direções diagonais) cai em vertical.
+   /// true when the link is vertical, that is, the entries are stacked.
+   /// A tie (diagonal directions) counts as vertical.
    /// </summary>
    public static bool IsVertical(SKPoint a, SKPoint b)
       => System.Math.Abs(b.Y - a.Y) >= System.Math.Abs(b.X - a.X);
 
-   /// <summary>Extensão ao longo da reta de ligação — a "altura do abraço" verdadeira.</summary>
+   /// <summary>Extent along the link line — the true "brace height".</summary>
    public static float Span(SKPoint a, SKPoint b)
    {
       // The tie rule must stay the same as in IsVertical and Solve.
@@ -31,10 +31,10 @@ public static class BraceShape
       return System.Math.Abs(b.Y - a.Y);
    }
 
-   /// <summary>Bico central do abraço, já na orientação da ligação.</summary>
+   /// <summary>The brace's middle tip, already in the link's orientation.</summary>
    public static SKPoint Tip(SKPoint a, SKPoint b, SKPoint tip) => Solve(a, b, tip).Tip;
 
-   /// <summary>Caixa envolvente das duas pontas e do bico, para hit-area e dica de clique.</summary>
+   /// <summary>Bounding box of the two ends and the tip, for the hit area and the click hint.</summary>
    public static SKRect Bounds(SKPoint a, SKPoint b, SKPoint tip)
    {
       var g = Solve(a, b, tip);
@@ -46,8 +46,8 @@ public static class BraceShape
    }
 
    /// <summary>
-   /// Desenha o abraço por inteiro: a haste do meio até o bico e o corpo com os
-   /// dois ganchos, ambos com junção reta (miter).
+   /// Draws the whole brace: the stem from the middle to the tip and the body with the
+   /// two hooks, both with straight (miter) joins.
    /// </summary>
    public static void Draw(SKCanvas canvas, SKPaint stroke, SKPoint a, SKPoint b, SKPoint tip)
    {
@@ -65,8 +65,8 @@ public static class BraceShape
       branch.LineTo(g.Shoulder1);
       branch.CubicTo(g.TailC1, g.TailC2, g.Flat1);
       branch.LineTo(g.End1);
-      // A junção é restituída no fim para não vazar para o que for desenhado
-      // depois com o mesmo pincel.
+      // The join is restored at the end so it does not leak into whatever is drawn
+      // later with the same paint.
       var previousJoin = stroke.StrokeJoin;
       var previousMiter = stroke.StrokeMiter;
       stroke.StrokeJoin = SKStrokeJoin.Miter;
@@ -80,7 +80,7 @@ public static class BraceShape
    }
 
    /// <summary>
-   /// Distância do ponto ao traçado do abraço, amostrado ao longo das curvas.
+   /// Distance from the point to the brace's stroke, sampled along the curves.
    /// </summary>
    public static float Distance(SKPoint p, SKPoint a, SKPoint b, SKPoint tip)
    {
@@ -89,7 +89,7 @@ public static class BraceShape
       // samples must keep each chain within that capacity.
       Span<SKPoint> top = stackalloc SKPoint[12];
       var k = 0;
-      // Gancho de cima, corpo de cima e haste até o bico, em um segmento só.
+      // Top hook, top body and the stem to the tip, in one run.
       top[k++] = g.End0;
       top[k++] = g.Flat0;
       CubicAt(g.Flat0, g.HookC1, g.HookC2, g.Shoulder0, 0.45f, out top[k++]);
@@ -128,8 +128,8 @@ public static class BraceShape
       return best;
    }
 
-   // Operamos em coordenadas canônicas (posição ao longo da ligação e posição
-   // cruzada do gancho) e rotacionamos só na saída.
+   // Works in canonical coordinates (position along the link and the hook's cross
+   // position) and rotates only on output.
    private static Geom Solve(SKPoint a, SKPoint b, SKPoint tip)
    {
       // Ties count as vertical here, matching IsVertical and Span. Otherwise the drawing and the
@@ -144,14 +144,14 @@ public static class BraceShape
    private static Geom SolveCore(float hook, float along0, float along1, float tipCross,
       bool horizontal)
    {
-      // Monta o ponto canônico e rotaciona na saída quando a ligação é horizontal.
+      // Builds the canonical point and rotates it on output when the link is horizontal.
       SKPoint P(float along, float cross)
          => horizontal ? new SKPoint(along, cross) : new SKPoint(cross, along);
       // The span is clamped to at least 1 so that coincident inputs still give a brace with
       // nonzero size and proportions.
       var span = System.Math.Max(System.Math.Abs(along1 - along0), 1f);
       var mid = (along0 + along1) * 0.5f;
-      // Aponta o desenho para o sentido em que a ligação vai.
+      // Points the drawing in the direction the link goes.
       var sign = System.MathF.Sign(mid - along0);
       // When both inputs share the same along coordinate, Sign returns 0. Without this default
       // every along offset would collapse onto mid.
@@ -171,7 +171,7 @@ public static class BraceShape
       var hookDepth = System.Math.Min(hookLen * 0.38f, span * 0.18f);
       var neckDepth = System.Math.Min(hookLen * 0.26f, span * 0.15f);
       var stemBase = hookDepth + neckDepth;
-      // Gancho e haste juntos não passam de 74% da distância até o bico.
+      // Hook and stem together take no more than 74% of the distance to the tip.
       if(stemBase > hookLen * 0.74f && stemBase > 0.01f)
       {
          var scale = hookLen * 0.74f / stemBase;
@@ -183,7 +183,7 @@ public static class BraceShape
       var radius = hookDepth * 0.68f;
       var flat = hookDepth - radius;
       var bodyRadius = System.Math.Min(System.Math.Max(neckDepth * 1.15f, hookDepth * 0.9f), up * 0.42f);
-      // Curva do gancho e curva do meio têm de caber na metade da extensão.
+      // The hook curve and the middle curve must fit in half the extent.
       if(radius + bodyRadius > up * 0.9f && radius + bodyRadius > 0.01f)
       {
          // All three lengths are scaled by the same factor so the hook keeps its shape while it
@@ -262,7 +262,7 @@ public static class BraceShape
       return System.MathF.Sqrt(dx * dx + dy * dy);
    }
 
-   // Pontos de controle do abraço, já na orientação da ligação.
+   // The brace's control points, already in the link's orientation.
    private readonly struct Geom
    {
       public SKPoint End0 { get; init; }
