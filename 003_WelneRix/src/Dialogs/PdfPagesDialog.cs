@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using Galrarel.Shared.Services;
 using WelneRix.Services;
 using Key = System.Windows.Input.Key;
-using MouseEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using Panel = System.Windows.Controls.Panel;
 using SelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 using SkiaSharp;
@@ -112,8 +111,6 @@ public partial class PdfPagesDialog : Window
     {
         if (_closed) return;
         int count = _cells.Length;
-        // firstQueued is only written here, and nothing reads it.
-        int firstQueued = Math.Max(0, Pages.SelectedIndex);
         for (int i = 0; i < count; i++)
         {
             // With virtualisation this is non-null only for realised items, meaning the rows on
@@ -122,7 +119,6 @@ public partial class PdfPagesDialog : Window
             if (Pages.ItemContainerGenerator.ContainerFromIndex(i) is not null)
             {
                 Want(i);
-                firstQueued = Math.Min(firstQueued, i);
             }
         }
         // Whenever there is at least one page, page 0 is always queued.
@@ -198,7 +194,7 @@ public partial class PdfPagesDialog : Window
         DialogResult = true;
     }
 
-    private void Pages_MouseDoubleClick(object sender, MouseEventArgs e)
+    private void Pages_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (Pages.SelectedIndex >= 0)
             DialogResult = true;

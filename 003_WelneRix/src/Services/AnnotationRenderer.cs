@@ -504,7 +504,7 @@ public static class AnnotationRenderer
         if (b.Width < 1 || b.Height < 1) return;
 
         // A fill alpha of 0 means "use the default strength" of 200, not "invisible".
-        byte alpha = o.Fill.Alpha == 0 ? (byte)200 : o.Fill.Alpha;
+        byte alpha = o.Fill.Alpha == 0 ? Annotation.HighlightAlpha : o.Fill.Alpha;
         // Near-white ink (all channels at least 250) skips saturation and the dark-paper mixing,
         // so it can lighten toward white.
         bool whiteInk = o.Fill.Red >= 250 && o.Fill.Green >= 250 && o.Fill.Blue >= 250;
@@ -677,7 +677,7 @@ public static class AnnotationRenderer
         float baseHeadLen = shaftDia * ArrowHeadLengths;
         // The head may take at most 42% of the mark's length, but never less than 6. For example,
         // a length of 50 allows 21.
-        float maxHead = Math.Max(6f, len * 0.42f);
+        float maxHead = Math.Max(6f, len * ArrowHeadCap);
         if (baseHeadLen > maxHead && baseHeadLen > 1f)
         {
             // Shaft and head shrink by the same factor, keeping the proportions. With the numbers
@@ -723,7 +723,7 @@ public static class AnnotationRenderer
         // tapered geometry proportional to width (not the smaller uniform arrow head)
         float headLen = Math.Max(9f, width * ArrowHeadLengths);
         float headHalf = headLen * TaperHeadAspect;
-        float maxHead = L * 0.42f;
+        float maxHead = L * TaperHeadCap;
         // headHalf is 1.96 × headLen. Capping it at 42% of the length scales headLen by the same
         // ratio, so the head keeps its aspect.
         if (headHalf > maxHead) { headLen *= maxHead / headHalf; headHalf = maxHead; }
@@ -867,9 +867,9 @@ public static class AnnotationRenderer
         // example, width 8 gives a blur of 10 and a shift of 2.72 for the first layer, and a blur
         // of 5.5 and a shift of 0.96 for the second.
         DrawShadowLayer(canvas, width, style, strokeWidth, draw,
-            blurScale: 1.25f, blurMin: 5f, blurMax: 14f, shiftScale: 0.34f, shiftMin: TaperCurve, shiftMax: 4.2f, alpha: 52);
+            blurScale: 1.25f, blurMin: 5f, blurMax: 14f, shiftScale: 0.34f, shiftMin: 1.4f, shiftMax: 4.2f, alpha: 52);
         DrawShadowLayer(canvas, width, style, strokeWidth, draw,
-            blurScale: 0.7f, blurMin: ArrowHeadLengths, blurMax: 5.5f, shiftScale: 0.12f, shiftMin: 0.5f, shiftMax: TaperCurve, alpha: 32);
+            blurScale: 0.7f, blurMin: 2.2f, blurMax: 5.5f, shiftScale: 0.12f, shiftMin: 0.5f, shiftMax: 1.4f, alpha: 32);
     }
 
     private static void DrawShadowLayer(SKCanvas canvas, float width, SKPaintStyle style, float strokeWidth,
@@ -1000,7 +1000,7 @@ public static class AnnotationRenderer
         // with scale 1 gives 40 × 0.16 = 6.4, inside the range 3..14.
         double maxOutline = Math.Max(2.0, font * 0.35);
         double outline = o.ShowTextOutline
-            ? Math.Clamp(font * 0.16 * Math.Max(0.55, (double)o.OutlineScale), Math.Min(3.0, maxOutline), maxOutline)
+            ? Math.Clamp(font * 0.16 * Math.Max(0.55, o.OutlineScale), Math.Min(3.0, maxOutline), maxOutline)
             : 0.0;
         // framed text (box/callout) uses a smaller horizontal text pad than plain text.
         float textPad = o.TextShape == TextShape.Plain ? inset
