@@ -5,17 +5,17 @@ using Windows.Storage;
 
 namespace WelneRix.Services;
 
-/// <summary>WinRT PDF での実ラスタ（編集=rasterize 経路）。</summary>
+/// <summary>The actual rasterizing with WinRT PDF (editing = the rasterize path).</summary>
 public static class PdfRaster
 {
     public const int MaxEdge = 4096;
 
-    /// <summary>rasterize 用ドキュメントを開く。成否を PdfOpenResult で返す。</summary>
+    /// <summary>Opens the document for rasterizing. Returns success or failure as a PdfOpenResult.</summary>
     public static PdfOpenResult TryOpen(string path, string? password)
     {
         try
         {
-            // MTA 上の WinRT 呼び出しを専用スレッドへ隔離する。
+            // The WinRT calls are isolated on an MTA worker thread.
             var doc = Task.Run(() => OpenAsync(path, password)).GetAwaiter().GetResult();
             return new PdfOpenResult { Source = PdfSource.FromDocument(doc) };
         }
@@ -39,7 +39,7 @@ public static class PdfRaster
 
     private static bool IsPassword(Exception ex)
     {
-        // HRESULT は英語メッセージでも検知（HRESULT のみの例外でも拾う）。
+        // Detected by HRESULT as well as by message (so an exception with only an HRESULT is caught too).
         for (Exception? e = ex; e != null; e = e.InnerException)
         {
             // Access denied (0x80070005) is a file error, not a password one, so it is not counted.
@@ -53,7 +53,7 @@ public static class PdfRaster
         return false;
     }
 
-    /// <summary>BGRA 行（stride = w*4）→ Bitmap 複製。行詰め前提。</summary>
+    /// <summary>BGRA rows (stride = w*4) → a copy in the bitmap. Rows are assumed packed.</summary>
     internal static void CopyBgra(byte[] pixels, int w, int h, SKBitmap bmp)
     {
         int dstStride = w * 4;

@@ -8,8 +8,8 @@ using WelneRix.Models;
 
 namespace WelneRix.Services;
 
-// プロジェクト PNG。通常のフラット済み PNG の IEND 直前に viRo チャンクを挿入する。
-// viRo の中身: "VRN" + 版(1B) + JSON 長(4B BE) + JSON(再編集用オブジェクト) + 墨消しを焼き込んだ原寸 PNG。
+// Project PNG: a viRo chunk is inserted just before the IEND of an ordinary flattened PNG.
+// viRo holds: "VRN" + version (1B) + JSON length (4B BE) + JSON (objects for re-editing) + the full-size PNG with the redactions baked in.
 public static class ProjectPng
 {
     private const int Version = 1;
@@ -21,7 +21,7 @@ public static class ProjectPng
     private static readonly byte[] Sig = { 137, 80, 78, 71, 13, 10, 26, 10 };
     private static readonly byte[] ChunkType = { (byte)'v', (byte)'i', (byte)'R', (byte)'o' };
 
-    /// <summary>viRo チャンクの解決結果。Image/Objects は呼び出し側で Dispose する。</summary>
+    /// <summary>The decoded viRo chunk. The caller disposes Image/Objects.</summary>
     public sealed class Loaded
     {
         public required SKBitmap Image { get; init; }
@@ -29,7 +29,7 @@ public static class ProjectPng
         public int NextNumber { get; init; } = 1;
     }
 
-    /// <summary>viRo チャンクがあれば解決する。無い・壊れている時は false。</summary>
+    /// <summary>Decodes the viRo chunk if there is one. false when it is missing or broken.</summary>
     public static bool TryRead(string path, out Loaded? loaded)
     {
         loaded = null;
@@ -57,7 +57,7 @@ public static class ProjectPng
             foreach (var dto in payload.Objects)
             {
                 var o = FromDto(dto);
-                if (o == null) // 不明種別・画像損傷で全体を捨てる（途中状態を渡さない）
+                if (o == null) // An unknown kind or a damaged image drops the whole (no half-built state is handed on)
                 {
                     foreach (var a in objs) a.DisposeEmbedded();
                     norm.Dispose();
@@ -82,8 +82,8 @@ public static class ProjectPng
     }
 
     /// <summary>
-    /// プロジェクトとして保存する。ビューアー用にはフラット画像、viRo には再編集用 JSON と
-    /// 墨消しを焼き込んだ原寸画像を載せる。焼き込み済みの墨消しオブジェクトは JSON から除く。
+    /// Saves as a project. Viewers get the flattened image; viRo carries the JSON for re-editing and
+    /// the full-size image with the redactions baked in. Redaction objects already baked are left out of the JSON.
     /// </summary>
     public static void Write(string path, EditorDocument doc)
     {
@@ -95,7 +95,7 @@ public static class ProjectPng
         var payload = new Payload
         {
             Next = doc.NextNumber,
-            // 焼き込み済みのオブジェクトは除外する
+            // Objects already baked in are left out
             Objects = doc.Objects.Select((o, i) => (o, i)).Where(t => !baked[t.i])
                 .Select(t => ToDto(t.o)).ToList()
         };
@@ -121,7 +121,7 @@ public static class ProjectPng
         File.WriteAllBytes(path, InsertChunk(pngFlat, j));
     }
 
-    /// <summary>原寸画像へ墨消しを焼き込んだ複製を作る。</summary>
+    /// <summary>Makes a copy of the full-size image with the redactions baked in.</summary>
     private static SKBitmap BakeConcealment(EditorDocument doc)
     {
         var img = doc.Image!;
@@ -155,7 +155,7 @@ public static class ProjectPng
         while (off + 12 <= png.Length)
         {
             int len = ReadBe(png, off);
-            // len < 0 は上限（2GB）を超えた巨大長（負の int への折り返し）。
+            // len < 0 is a huge length past the limit (2GB), wrapped round to a negative int.
             if (len < 0 || off + 12 + (long)len > png.Length) break;
             if (png[off + 4] == 'I' && png[off + 5] == 'E' && png[off + 6] == 'N' && png[off + 7] == 'D')
                 return off;
@@ -172,7 +172,7 @@ public static class ProjectPng
         while (off + 12 <= png.Length)
         {
             int len = ReadBe(png, off);
-            if (len < 0 || off + 12 + (long)len > png.Length) return false; // 負の int＝上限超（折り返し）
+            if (len < 0 || off + 12 + (long)len > png.Length) return false; // a negative int = past the limit (wrapped)
             var type = png.AsSpan(off + 4, 4);
             if (type.SequenceEqual(ChunkType)) { data = png.AsSpan(off + 8, len).ToArray(); return true; }
             if (type.SequenceEqual("IEND"u8)) return false;
@@ -265,11 +265,11 @@ public static class ProjectPng
         ImageOpacity = o.ImageOpacity, Stamp = o.Stamp, Bitmap = EncodeBitmap(o.EmbeddedBitmap)
     };
 
-    // null = 壊れ/上限超（呼び出し側が文書全体を捨てる）
+    // null = broken or past a limit (the caller drops the whole document)
     private static Annotation? FromDto(ObjDto o)
     {
         if (o.Kind == (int)AnnoKind.Pixelate) return null;
-        if (!Enum.IsDefined(typeof(AnnoKind), o.Kind)) return null; // 不明種別は捨てる
+        if (!Enum.IsDefined(typeof(AnnoKind), o.Kind)) return null; // an unknown kind is dropped
         SKBitmap? emb = null;
         if (!string.IsNullOrEmpty(o.Bitmap))
         {

@@ -10,7 +10,7 @@ using WinRT;
 
 namespace WelneRix.Services;
 
-/// <summary>Windows 標準の共有ダイアログを指定ウィンドウで開く。</summary>
+/// <summary>Opens Windows' own share dialog for the given window.</summary>
 public static class ShareUI
 {
     [ComImport]
@@ -55,7 +55,7 @@ public static class ShareUI
         return path;
     }
 
-    /// <summary>既存のファイルをそのまま共有する。</summary>
+    /// <summary>Shares an existing file as it is.</summary>
     public static bool ShareFile(Window owner, string? filePath)
     {
         if (owner == null || string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath)) return false;
