@@ -5,7 +5,6 @@ using System.Windows.Input;
 using EvroRa.Controls;
 using EvroRa.Services;
 using Galrarel.Shared.Services;
-using Loc = Galrarel.Shared.Services.Loc;
 
 namespace EvroRa.Dialogs;
 

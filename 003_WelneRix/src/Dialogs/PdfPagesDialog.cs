@@ -6,13 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Galrarel.Shared.Services;
 using WelneRix.Services;
-using Key = System.Windows.Input.Key;
-using Panel = System.Windows.Controls.Panel;
-using SelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 using SkiaSharp;
-using DPoint = System.Windows.Point;
-using DBrushes = System.Windows.Media.Brushes;
-using Color = System.Windows.Media.Color;
 namespace WelneRix.Dialogs;
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Galrarel.Shared.Services;
 using WelneRix.Services;
-using Point = System.Windows.Point;
 
 namespace WelneRix.Dialogs;
 
